@@ -38,7 +38,7 @@ public sealed class CorrelationAnalyzer : IAnalyzer
             var suspects = drivers.Where(d => d.Date <= firstBsod && d.Date >= firstBsod.AddDays(-7)).ToList();
             if (suspects.Count > 0)
                 ctx.Add("corr.bsod.newdriver",
-                    data: new() { ["count"] = suspects.Count },
+                    p: new() { ["count"] = suspects.Count },
                     evidence: suspects.Select(d => $"{d.Device} — {d.Provider} {d.Version} ({d.Date:yyyy-MM-dd})"),
                     source: "Date des pilotes vs date du premier BSOD");
         }
@@ -49,7 +49,7 @@ public sealed class CorrelationAnalyzer : IAnalyzer
         {
             // XmpLikelyDisabled must be exactly false, so an unknown value does not trigger this.
             // A null Hardware also makes the comparison false.
-            ctx.Add("corr.instability.overclock", data: new() { ["speed"] = rep.Hardware.Memory.ConfiguredSpeedMts });
+            ctx.Add("corr.instability.overclock", p: new() { ["speed"] = rep.Hardware.Memory.ConfiguredSpeedMts });
         }
 
         // 4. Redémarrages brutaux + TDR/charge GPU → alimentation insuffisante (indice fort)
@@ -65,6 +65,6 @@ public sealed class CorrelationAnalyzer : IAnalyzer
         // Each matching finding counts, not each distinct id. The threshold comes from the rules
         // and defaults to 4.
         if (layered >= ctx.T("accumulationCount", 4))
-            ctx.Add("corr.accumulation", data: new() { ["count"] = layered }).ReinstallWeight = 5;
+            ctx.Add("corr.accumulation", p: new() { ["count"] = layered }).ReinstallWeight = 5;
     }
 }

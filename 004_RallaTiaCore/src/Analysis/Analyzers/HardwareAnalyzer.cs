@@ -16,8 +16,8 @@ public sealed class HardwareAnalyzer : IAnalyzer
             // CPU de fond
             if (hw.Cpu.IdleLoadPercent is { } idle && idle >= ctx.T("cpuBackgroundWarnPct", 25))
                 ctx.Add("perf.cpu.background",
-                    data: new() { ["pct"] = Math.Round(idle), ["top"] = string.Join(", ", hw.Cpu.TopProcesses.Take(3).Select(x => x.Name)) },
-                    observed: $"{idle:0} %", expected: $"{ctx.T("cpuBackgroundWarnPct", 25)} %",
+                    p: new() { ["pct"] = Math.Round(idle), ["top"] = string.Join(", ", hw.Cpu.TopProcesses.Take(3).Select(x => x.Name)) },
+                    measured: $"{idle:0} %", threshold: $"{ctx.T("cpuBackgroundWarnPct", 25)} %",
                     source: "Compteurs de performance (3 s au début de l'analyse)",
                     evidence: hw.Cpu.TopProcesses.Select(x => $"{x.Name} : {x.CpuPercent:0.#} %"));
 
@@ -26,9 +26,9 @@ public sealed class HardwareAnalyzer : IAnalyzer
             // BIOS ancien
             if (hw.Bios.AgeYears is { } age && age >= ctx.T("biosOldYears", 4))
                 ctx.Add("hw.bios.old",
-                    data: new() { ["age"] = Math.Floor(age), ["version"] = hw.Bios.Version },
-                    observed: $"{hw.Bios.Vendor} {hw.Bios.Version} ({hw.Bios.ReleaseDate:yyyy-MM-dd})",
-                    expected: $"{ctx.T("biosOldYears", 4)} ans", source: "Win32_BIOS");
+                    p: new() { ["age"] = Math.Floor(age), ["version"] = hw.Bios.Version },
+                    measured: $"{hw.Bios.Vendor} {hw.Bios.Version} ({hw.Bios.ReleaseDate:yyyy-MM-dd})",
+                    threshold: $"{ctx.T("biosOldYears", 4)} ans", source: "Win32_BIOS");
         }
 
         // Thermique
@@ -38,12 +38,12 @@ public sealed class HardwareAnalyzer : IAnalyzer
             // filter.
             if (th.CpuTempC is { } ct && th.SensorNote != "acpi-approx" && ct >= ctx.T("cpuIdleTempWarnC", 85))
                 ctx.Add("hw.cpu.temp.high",
-                    data: new() { ["temp"] = Math.Round(ct) }, observed: $"{ct:0} °C",
-                    expected: $"{ctx.T("cpuIdleTempWarnC", 85)} °C", source: th.Source);
+                    p: new() { ["temp"] = Math.Round(ct) }, measured: $"{ct:0} °C",
+                    threshold: $"{ctx.T("cpuIdleTempWarnC", 85)} °C", source: th.Source);
             if (th.GpuTempC is { } gt && gt >= ctx.T("gpuIdleTempWarnC", 80))
                 ctx.Add("hw.gpu.temp.high",
-                    data: new() { ["temp"] = Math.Round(gt) }, observed: $"{gt:0} °C",
-                    expected: $"{ctx.T("gpuIdleTempWarnC", 80)} °C", source: "D3DKMT / " + th.Source);
+                    p: new() { ["temp"] = Math.Round(gt) }, measured: $"{gt:0} °C",
+                    threshold: $"{ctx.T("gpuIdleTempWarnC", 80)} °C", source: "D3DKMT / " + th.Source);
 
             if (th.Battery is { WearPercent: { } w } wearBat)
             {
@@ -52,9 +52,9 @@ public sealed class HardwareAnalyzer : IAnalyzer
                 string? id = w >= ctx.T("batteryWearCritPct", 60) ? "hw.battery.dead" :
                              w >= ctx.T("batteryWearWarnPct", 35) ? "hw.battery.worn" : null;
                 if (id is not null)
-                    ctx.Add(id, data: new() { ["wear"] = Math.Round(w), ["remaining"] = Math.Round(100 - w) },
-                        observed: $"{wearBat.FullChargeCapacityMwh} / {wearBat.DesignCapacityMwh} mWh",
-                        expected: $"{ctx.T("batteryWearWarnPct", 35)} %",
+                    ctx.Add(id, p: new() { ["wear"] = Math.Round(w), ["remaining"] = Math.Round(100 - w) },
+                        measured: $"{wearBat.FullChargeCapacityMwh} / {wearBat.DesignCapacityMwh} mWh",
+                        threshold: $"{ctx.T("batteryWearWarnPct", 35)} %",
                         source: "BatteryFullChargedCapacity / BatteryStaticData");
             }
         }
@@ -68,13 +68,13 @@ public sealed class HardwareAnalyzer : IAnalyzer
                 // Other device classes pass null so the finding keeps its default severity.
                 bool critical = p.Class is "DiskDrive" or "SCSIAdapter" or "HDC" or "Display" or "Processor" or "System";
                 ctx.Add("drv.device.error", p.PnpId ?? p.Name,
-                    data: new() { ["device"] = p.Name, ["code"] = p.ErrorCode, ["meaning"] = p.ErrorText },
-                    observed: $"Code {p.ErrorCode}: {p.ErrorText}", source: "Win32_PnPEntity.ConfigManagerErrorCode",
+                    p: new() { ["device"] = p.Name, ["code"] = p.ErrorCode, ["meaning"] = p.ErrorText },
+                    measured: $"Code {p.ErrorCode}: {p.ErrorText}", source: "Win32_PnPEntity.ConfigManagerErrorCode",
                     evidence: [p.PnpId ?? ""], severity: critical ? Severity.Critical : null);
             }
             if (drv.UnsignedCount > 0)
                 ctx.Add("drv.unsigned",
-                    data: new() { ["count"] = drv.UnsignedCount,
+                    p: new() { ["count"] = drv.UnsignedCount,
                                   ["devices"] = string.Join(", ", drv.ThirdPartyDrivers.Where(x => x.Signed == false).Select(x => x.Device).Distinct().Take(3)) },
                     source: "Win32_PnPSignedDriver.IsSigned",
                     evidence: drv.ThirdPartyDrivers.Where(x => x.Signed == false)
@@ -97,15 +97,15 @@ public sealed class HardwareAnalyzer : IAnalyzer
         double gb = effective / 1024d / 1024 / 1024;
 
         if (gb < ctx.T("ramCritGb", 5.5))
-            ctx.Add("hw.ram.verylow", data: new() { ["ram"] = Localized.Bytes(effective) },
-                observed: Localized.FormatBytes(effective, "fr"), expected: "6 Go", source: "Win32_PhysicalMemory");
+            ctx.Add("hw.ram.verylow", p: new() { ["ram"] = Localized.Bytes(effective) },
+                measured: Localized.FormatBytes(effective, "fr"), threshold: "6 Go", source: "Win32_PhysicalMemory");
         else if (gb < ctx.T("ramWarnGb", 7.5))
-            ctx.Add("hw.ram.low", data: new() { ["ram"] = Localized.Bytes(effective) },
-                observed: Localized.FormatBytes(effective, "fr"), expected: "8 Go", source: "Win32_PhysicalMemory");
+            ctx.Add("hw.ram.low", p: new() { ["ram"] = Localized.Bytes(effective) },
+                measured: Localized.FormatBytes(effective, "fr"), threshold: "8 Go", source: "Win32_PhysicalMemory");
 
         if (m.UsedPercent is { } u && u >= ctx.T("ramUsageWarnPct", 90))
-            ctx.Add("hw.ram.usage.high", data: new() { ["pct"] = u }, observed: $"{u} %",
-                expected: $"{ctx.T("ramUsageWarnPct", 90)} %", source: "GlobalMemoryStatusEx");
+            ctx.Add("hw.ram.usage.high", p: new() { ["pct"] = u }, measured: $"{u} %",
+                threshold: $"{ctx.T("ramUsageWarnPct", 90)} %", source: "GlobalMemoryStatusEx");
 
         if (m.MixedModules == true)
             ctx.Add("hw.ram.mixed", source: "Win32_PhysicalMemory",
@@ -137,8 +137,8 @@ public sealed class HardwareAnalyzer : IAnalyzer
             g.DriverOutdated = cur < lat;
             if (g.DriverOutdated == true && !g.IsIntegrated)
                 ctx.Add("hw.gpu.driver.update", g.PnpId,
-                    data: new() { ["gpu"] = g.Name, ["current"] = g.DriverMarketingVersion, ["latest"] = latest.Version, ["url"] = latest.Url },
-                    observed: g.DriverMarketingVersion + " → " + latest.Version,
+                    p: new() { ["gpu"] = g.Name, ["current"] = g.DriverMarketingVersion, ["latest"] = latest.Version, ["url"] = latest.Url },
+                    measured: g.DriverMarketingVersion + " → " + latest.Version,
                     source: "Version de référence des règles RallaTia (" + (latest.Date ?? "?") + ")",
                     evidence: new[] { latest.Url });
         }
@@ -186,19 +186,19 @@ public sealed class HardwareAnalyzer : IAnalyzer
             if (name.Contains("Microsoft Basic Display", StringComparison.OrdinalIgnoreCase) ||
                 name.Contains("Carte graphique de base Microsoft", StringComparison.OrdinalIgnoreCase))
             {
-                ctx.Add("hw.gpu.nodriver", g.PnpId, data: new() { ["gpu"] = name }, observed: name,
+                ctx.Add("hw.gpu.nodriver", g.PnpId, p: new() { ["gpu"] = name }, measured: name,
                     source: "Win32_VideoController");
                 // The basic adapter skips the error and driver-age checks.
                 continue;
             }
             if (g.ErrorCode is { } ec and > 0)
-                ctx.Add("hw.gpu.error", g.PnpId, data: new() { ["gpu"] = name, ["code"] = ec }, observed: $"Code {ec}",
+                ctx.Add("hw.gpu.error", g.PnpId, p: new() { ["gpu"] = name, ["code"] = ec }, measured: $"Code {ec}",
                     source: "Win32_VideoController.ConfigManagerErrorCode");
             // Integrated GPUs are excluded from the age check.
             if (!g.IsIntegrated && g.DriverAgeDays is { } age && age >= ctx.T("gpuDriverOldDays", 365))
                 ctx.Add("hw.gpu.driver.old", g.PnpId,
-                    data: new() { ["gpu"] = name, ["months"] = age / 30, ["version"] = g.DriverVersion },
-                    observed: $"{g.DriverVersion} ({g.DriverDate:yyyy-MM-dd})", expected: $"{ctx.T("gpuDriverOldDays", 365)} j",
+                    p: new() { ["gpu"] = name, ["months"] = age / 30, ["version"] = g.DriverVersion },
+                    measured: $"{g.DriverVersion} ({g.DriverDate:yyyy-MM-dd})", threshold: $"{ctx.T("gpuDriverOldDays", 365)} j",
                     source: "Win32_VideoController.DriverDate");
         }
     }

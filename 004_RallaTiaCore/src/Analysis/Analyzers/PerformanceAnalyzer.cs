@@ -1,5 +1,4 @@
 using RallaTia.Core.Model;
-using RallaTia.Core.Util;
 
 namespace RallaTia.Core.Analysis.Analyzers;
 
@@ -23,7 +22,7 @@ public sealed class PerformanceAnalyzer : IAnalyzer
             // Laptops are never flagged, whatever the configured speed.
             if (mem.XmpLikelyDisabled == true && !laptop)
                 ctx.Add("perf.xmp.off", null, new Dictionary<string, object?> { ["current"] = mem.ConfiguredSpeedMts, ["rated"] = mem.RatedSpeedMts }, $"{mem.ConfiguredSpeedMts} MT/s", $"{mem.RatedSpeedMts} MT/s",
-                    evidence: "Win32_PhysicalMemory (ConfiguredClockSpeed / référence)", mem.Modules.Select(x => $"{x.Locator}: {x.PartNumber} → {x.ConfiguredSpeedMts} MT/s (annoncé {(x.PartNumberSpeedMts?.ToString() ?? "?")})").ToList());
+                    source: "Win32_PhysicalMemory (ConfiguredClockSpeed / référence)", mem.Modules.Select(x => $"{x.Locator}: {x.PartNumber} → {x.ConfiguredSpeedMts} MT/s (annoncé {(x.PartNumberSpeedMts?.ToString() ?? "?")})").ToList());
 
             // Single-channel : Dual=False, pas de LPDDR, et (pas un portable OU portable avec emplacements libres).
             if (mem.DualChannelLikely == false && !(mem.Type?.StartsWith("LPDDR", StringComparison.OrdinalIgnoreCase) ?? false) && (!laptop || mem.Slots > mem.SlotsUsed))
@@ -38,36 +37,36 @@ public sealed class PerformanceAnalyzer : IAnalyzer
                 // number.
                 string match = m1 is { PartNumber.Length: > 0 } m ? $"{Localized.FormatBytes(m.CapacityBytes, "fr")} {mem.Type} {m.ConfiguredSpeedMts} MT/s, réf. {m.PartNumber.Trim()}" : $"{mem.Type} {mem.ConfiguredSpeedMts} MT/s";
                 ctx.Add(integratedOnly ? "perf.ram.singlechannel.igpu" : "perf.ram.singlechannel", null, new Dictionary<string, object?> { ["modules"] = mem.SlotsUsed, ["match"] = match }, $"{mem.SlotsUsed} barrette(s) sur {mem.Slots?.ToString() ?? "?"} emplacements",
-                    evidence: "Win32_PhysicalMemory (emplacements)", cmd: mem.Modules.Select(x => $"{x.Locator} / {x.Bank} — {x.Manufacturer} {x.PartNumber}").ToList());
+                    source: "Win32_PhysicalMemory (emplacements)", evidence: mem.Modules.Select(x => $"{x.Locator} / {x.Bank} — {x.Manufacturer} {x.PartNumber}").ToList());
             }
         }
 
         if (gm != null)
         {
             foreach (var m in gm.RefreshRateMismatches)
-                ctx.Add("perf.refresh.mismatch", m, new Dictionary<string, object?> { ["detail"] = m }, m, evidence: "EnumDisplaySettings");
+                ctx.Add("perf.refresh.mismatch", m, new Dictionary<string, object?> { ["detail"] = m }, m, source: "EnumDisplaySettings");
             foreach (var p in gm.PcieDegraded)
-                ctx.Add("perf.pcie.degraded", p, new Dictionary<string, object?> { ["detail"] = p }, p, evidence: "DEVPKEY_PciDevice_CurrentLinkSpeed/Width");
-            if (gm.GameMode == false) ctx.Add("perf.gamemode.off", null, evidence: "HKCU\\Software\\Microsoft\\GameBar\\AutoGameModeEnabled");
+                ctx.Add("perf.pcie.degraded", p, new Dictionary<string, object?> { ["detail"] = p }, p, source: "DEVPKEY_PciDevice_CurrentLinkSpeed/Width");
+            if (gm.GameMode == false) ctx.Add("perf.gamemode.off", null, source: "HKCU\\Software\\Microsoft\\GameBar\\AutoGameModeEnabled");
             // Raised only when support is explicitly known.
-            if (gm.Hags == false && gm.HagsSupported == true) ctx.Add("perf.hags.off", null, evidence: "HKLM\\SYSTEM\\CurrentControlSet\\Control\\GraphicsDrivers\\HwSchMode");
-            if (gm.GameDvrBackgroundRecording == true) ctx.Add("perf.gamedvr.on", null, evidence: "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\GameDVR\\AppCaptureEnabled");
+            if (gm.Hags == false && gm.HagsSupported == true) ctx.Add("perf.hags.off", null, source: "HKLM\\SYSTEM\\CurrentControlSet\\Control\\GraphicsDrivers\\HwSchMode");
+            if (gm.GameDvrBackgroundRecording == true) ctx.Add("perf.gamedvr.on", null, source: "HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\GameDVR\\AppCaptureEnabled");
             // Raised only when a discrete, non-virtual GPU is present.
             if (gm.HvciRunning == true && hw != null && hw.Gpus.Any(x => !x.IsIntegrated && !x.IsVirtual && !GpuInfo.LooksVirtual(x.Name, x.PnpId))) // IGPU seul = faible impact
-                ctx.Add("perf.vbs.on", null, evidence: "Win32_DeviceGuard.SecurityServicesRunning");
-            if (gm.MouseAcceleration == true) ctx.Add("perf.mouse.accel", null, evidence: "HKCU\\Control Panel\\Mouse\\MouseSpeed");
+                ctx.Add("perf.vbs.on", null, source: "Win32_DeviceGuard.SecurityServicesRunning");
+            if (gm.MouseAcceleration == true) ctx.Add("perf.mouse.accel", null, source: "HKCU\\Control Panel\\Mouse\\MouseSpeed");
         }
 
         var plan = r.Thermal?.PowerPlan;
         // On a laptop the saver plan is flagged only on AC power or when the power source is
         // unknown.
         if (plan != null && plan.IsPowerSaver && (!laptop || r.Thermal!.Battery?.OnAc != false))
-            ctx.Add("perf.powerplan.saver", null, new Dictionary<string, object?> { ["plan"] = plan.Name }, plan.Name, evidence: "powercfg (Win32_PowerPlan)");
+            ctx.Add("perf.powerplan.saver", null, new Dictionary<string, object?> { ["plan"] = plan.Name }, plan.Name, source: "powercfg (Win32_PowerPlan)");
 
         var sys = r.Storage?.Disks.FirstOrDefault(d => d.IsSystemDisk);
         // Scores below 6.0 raise the finding for any system disk not reported as HDD, including
         // one whose media type is unknown.
         if (sys != null && r.Tests?.WinSat?.Disk is { } disk && disk < 6 && sys.MediaType != "HDD")
-            ctx.Add("perf.ssd.slow", null, new Dictionary<string, object?> { ["score"] = disk }, $"WinSAT disque {disk:0.0}", "6.0", evidence: "Win32_WinSAT");
+            ctx.Add("perf.ssd.slow", null, new Dictionary<string, object?> { ["score"] = disk }, $"WinSAT disque {disk:0.0}", "6.0", source: "Win32_WinSAT");
     }
 }

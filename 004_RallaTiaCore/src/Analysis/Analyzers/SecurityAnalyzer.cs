@@ -28,7 +28,7 @@ public sealed class SecurityAnalyzer : IAnalyzer
         // not passive.
         if (activeAv.Count == 0 && !defenderEngineActive)
         {
-            ctx.Add("sec.av.none", evidenceLabel: "SecurityCenter2.AntiVirusProduct / MSFT_MpComputerStatus",
+            ctx.Add("sec.av.none", source: "SecurityCenter2.AntiVirusProduct / MSFT_MpComputerStatus",
                 evidence: sec.Antivirus.Select(a => $"{a.Name}: désactivé"));
         }
 
@@ -36,7 +36,7 @@ public sealed class SecurityAnalyzer : IAnalyzer
         if (thirdparty.Count >= 2)
         {
             ctx.Add("sec.av.multiple", null, new Dictionary<string, object> { ["list"] = string.Join(", ", thirdparty.Select(a => a.Name)) },
-                evidenceLabel: "SecurityCenter2.AntiVirusProduct",
+                source: "SecurityCenter2.AntiVirusProduct",
                 evidence: thirdparty.Select(a => a.Name));
         }
 
@@ -50,26 +50,26 @@ public sealed class SecurityAnalyzer : IAnalyzer
             var rule = ctx.Rules.Lists.Software.FirstOrDefault(r => r.Kind == "antivirus" && r.Matches(av.Name, null));
             bool problematic = rule?.ProblematicAv ?? false;
 
-            ctx.Add("sec.av.thirdparty", av.Name, new Dictionary<string, object> { ["av"] = av.Name, ["reason"] = rule?.Reason ?? new LocText("") },
-                valueShown: av.Enabled ? "actif" : "inactif",
-                evidenceLabel: "SecurityCenter2.AntiVirusProduct",
+            ctx.Add("sec.av.thirdparty", av.Name, new Dictionary<string, object> { ["av"] = av.Name, ["reason"] = rule?.Reason ?? new LocText() },
+                measured: av.Enabled ? "actif" : "inactif",
+                source: "SecurityCenter2.AntiVirusProduct",
                 severity: thirdparty.Count >= 2 || problematic ? Severity.Warning : Severity.Info,
-                flaggedKey: flaggedProgram?.RegistryKey);
+                uninstallTarget: flaggedProgram?.RegistryKey);
 
             if (av.Enabled && !av.UpToDate)
-                ctx.Add("sec.av.outdated", av.Name, new Dictionary<string, object> { ["av"] = av.Name }, evidenceLabel: "SecurityCenter2.productState");
+                ctx.Add("sec.av.outdated", av.Name, new Dictionary<string, object> { ["av"] = av.Name }, source: "SecurityCenter2.productState");
         }
 
         // Defender (or its components)
         var d = sec.Defender;
         // Not reported while an active third-party antivirus is present.
         if (d.DisabledByPolicy == true && thirdparty.Count == 0)
-            ctx.Add("sec.defender.policy", evidenceLabel: @"HKLM\SOFTWARE\Policies\Microsoft\Windows Defender");
+            ctx.Add("sec.defender.policy", source: @"HKLM\SOFTWARE\Policies\Microsoft\Windows Defender");
 
         // Inclusive threshold: with the default of 7, a signature 7 days old is reported. Only
         // checked while the Defender engine is active.
         if (defenderEngineActive && d.SignatureAgeDays is int age && age >= ctx.T("defenderSigOldDays", 7))
-            ctx.Add("sec.defender.outdated", null, new Dictionary<string, object> { ["days"] = age }, valueShown: $"{age} j", evidenceLabel: "MSFT_MpComputerStatus.AntivirusSignatureAge");
+            ctx.Add("sec.defender.outdated", null, new Dictionary<string, object> { ["days"] = age }, measured: $"{age} j", source: "MSFT_MpComputerStatus.AntivirusSignatureAge");
 
         // Exclusions: taken as a whole, NOT one finding per entry. Each one is normal in isolation
         // (Steam, Visual Studio, game dirs) — only the combination is interesting, and a separate
@@ -85,14 +85,14 @@ public sealed class SecurityAnalyzer : IAnalyzer
         // Risky entries give the main finding. Otherwise any exclusion at all gives only the info
         // finding, with the total count of paths, processes and extensions.
         if (exclusions.Count > 0)
-            ctx.Add("sec.defender.exclusions", null, new Dictionary<string, object> { ["count"] = exclusions.Count }, evidenceLabel: "MSFT_MpPreference", evidence: exclusions);
+            ctx.Add("sec.defender.exclusions", null, new Dictionary<string, object> { ["count"] = exclusions.Count }, source: "MSFT_MpPreference", evidence: exclusions);
         else if (d.ExclusionPaths.Count + d.ExclusionProcesses.Count + d.ExclusionExtensions.Count > 0)
             ctx.Add("sec.defender.exclusions.info", null, new Dictionary<string, object> { ["count"] = d.ExclusionPaths.Count + d.ExclusionProcesses.Count + d.ExclusionExtensions.Count },
-                evidenceLabel: "MSFT_MpPreference",
+                source: "MSFT_MpPreference",
                 evidence: d.ExclusionPaths.Concat(d.ExclusionProcesses).Concat(d.ExclusionExtensions));
 
         if (d.RecentThreats > 0)
-            ctx.Add("sec.threats", null, new Dictionary<string, object> { ["count"] = d.RecentThreats }, evidence: d.ThreatNames, evidenceLabel: "MSFT_MpThreatDetection (30 j)");
+            ctx.Add("sec.threats", null, new Dictionary<string, object> { ["count"] = d.RecentThreats }, evidence: d.ThreatNames, source: "MSFT_MpThreatDetection (30 j)");
 
         // Firewall
         var fwDomains = new List<string>();
@@ -102,17 +102,17 @@ public sealed class SecurityAnalyzer : IAnalyzer
         // A disabled Domain profile alone stays Info. Public or Private off raises it to Warning.
         if (fwDomains.Count > 0)
             ctx.Add("sec.firewall.off", null, new Dictionary<string, object> { ["profiles"] = string.Join(", ", fwDomains) },
-                evidenceLabel: @"HKLM\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy",
+                source: @"HKLM\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy",
                 severity: sec.Firewall.Public == false || sec.Firewall.Private == false ? Severity.Warning : Severity.Info);
 
         // UAC / SmartScreen — only objectively weakened settings, never the stock default.
         if (sec.UacEnabled == false)
-            ctx.Add("sec.uac.off", evidenceLabel: "EnableLUA");
+            ctx.Add("sec.uac.off", source: "EnableLUA");
         else if (sec.UacLevel == 0)
-            ctx.Add("sec.uac.never", evidenceLabel: "ConsentPromptBehaviorAdmin");
+            ctx.Add("sec.uac.never", source: "ConsentPromptBehaviorAdmin");
 
         if (sec.SmartScreenEnabled == false)
-            ctx.Add("sec.smartscreen.off", evidenceLabel: @"SmartScreenEnabled / EnableSmartScreen");
+            ctx.Add("sec.smartscreen.off", source: @"SmartScreenEnabled / EnableSmartScreen");
 
         // Persistence entries that look dangerous
         var software = ctx.Report.Software;
@@ -125,7 +125,7 @@ public sealed class SecurityAnalyzer : IAnalyzer
         if (suspiciousPersistence.Count > 0)
         {
             var persistence = ctx.Add("sec.persistence", null, new Dictionary<string, object> { ["count"] = suspiciousPersistence.Count },
-                evidenceLabel: "Run/RunOnce, dossiers Démarrage, Planificateur de tâches", evidence: suspiciousPersistence,
+                source: "Run/RunOnce, dossiers Démarrage, Planificateur de tâches", evidence: suspiciousPersistence,
                 severity: suspiciousPersistence.Count >= ctx.T("persistenceCritCount", 3) ? Severity.Critical : Severity.Warning);
             // Uses the same threshold as the severity. With the default of 3, three entries give
             // Critical and weight 8, and two give Warning and weight 3.
@@ -147,7 +147,7 @@ public sealed class SecurityAnalyzer : IAnalyzer
         else if (siteCracks.Count > 0)
         {
             ctx.Add("sec.crack.sites", null, new Dictionary<string, object> { ["count"] = siteCracks.Count, ["examples"] = string.Join(", ", siteCracks.Select(c => c.Label).Take(3)) },
-                evidence: siteCracks.Select(c => c.Label), evidenceLabel: "Historiques des navigateurs (seuls les sites de cracks sont recherchés)");
+                evidence: siteCracks.Select(c => c.Label), source: "Historiques des navigateurs (seuls les sites de cracks sont recherchés)");
         }
 
         // The lines are fully self-describing ("[Category] what — where"), so no owning header needed.
@@ -165,12 +165,12 @@ public sealed class SecurityAnalyzer : IAnalyzer
         if (strongCracks.Count > 0)
             ctx.Add("sec.crack.present", null, new Dictionary<string, object> { ["count"] = strongCracks.Count, ["examples"] = Examples(strongCracks) },
                     evidence: strongCracks.Concat(weakCracks).Select(Line),
-                    evidenceLabel: "Dossiers d'installation et de sauvegarde, signatures des programmes, Steam, pare-feu, Prefetch/BAM (programmes lancés), programmes installés, Microsoft Defender, fichier hosts")
+                    source: "Dossiers d'installation et de sauvegarde, signatures des programmes, Steam, pare-feu, Prefetch/BAM (programmes lancés), programmes installés, Microsoft Defender, fichier hosts")
                 .ReinstallWeight = 10;
         else if (weakCracks.Count > 0)
             ctx.Add("sec.crack.downloads", null, new Dictionary<string, object> { ["count"] = weakCracks.Count, ["examples"] = Examples(weakCracks) },
                 evidence: weakCracks.Select(Line),
-                evidenceLabel: "Téléchargements et Bureau, clients torrent, historiques des navigateurs (sites de cracks uniquement)");
+                source: "Téléchargements et Bureau, clients torrent, historiques des navigateurs (sites de cracks uniquement)");
 
         // Hosts file / proxy
         var net = ctx.Report.Network;
@@ -179,7 +179,7 @@ public sealed class SecurityAnalyzer : IAnalyzer
             var sensitive = net.HostsEntries.Where(h => ctx.Rules.Lists.SensitiveHostsDomains.Any(dom => h.Contains(dom, StringComparison.OrdinalIgnoreCase))).ToList();
             if (sensitive.Count > 0)
             {
-                ctx.Add("sec.hosts.hijack", null, new Dictionary<string, object> { ["count"] = sensitive.Count }, evidence: sensitive, evidenceLabel: @"C:\Windows\System32\drivers\etc\hosts");
+                ctx.Add("sec.hosts.hijack", null, new Dictionary<string, object> { ["count"] = sensitive.Count }, evidence: sensitive, source: @"C:\Windows\System32\drivers\etc\hosts");
             }
             else
             {
@@ -188,13 +188,13 @@ public sealed class SecurityAnalyzer : IAnalyzer
                 // no sensitive domain matched, so a hijack finding replaces this one.
                 var nonKernel = net.HostsEntries.Where(h => h.Split(' ')[0] is not ("127.0.0.1" or "0.0.0.0" or "::1" or "::" or "0:0:0:0:0:0:0:1")).ToList();
                 if (nonKernel.Count > 0)
-                    ctx.Add("sec.hosts.modified", null, new Dictionary<string, object> { ["count"] = nonKernel.Count }, evidence: nonKernel, evidenceLabel: @"C:\Windows\System32\drivers\etc\hosts");
+                    ctx.Add("sec.hosts.modified", null, new Dictionary<string, object> { ["count"] = nonKernel.Count }, evidence: nonKernel, source: @"C:\Windows\System32\drivers\etc\hosts");
             }
 
             // The server is shown in preference to the auto-config URL.
             if (net.Proxy.Enabled || !string.IsNullOrEmpty(net.Proxy.AutoConfigUrl))
                 ctx.Add("sec.proxy", null, new Dictionary<string, object> { ["proxy"] = net.Proxy.Server ?? net.Proxy.AutoConfigUrl }, evidence: new[] { net.Proxy.Server ?? "", net.Proxy.AutoConfigUrl ?? "", net.Proxy.WinHttpProxy ?? "" },
-                    evidenceLabel: @"Internet Settings (HKCU)");
+                    source: @"Internet Settings (HKCU)");
         }
 
         // Browser extensions with known adware/malware IDs
@@ -210,8 +210,8 @@ public sealed class SecurityAnalyzer : IAnalyzer
                 {
                     ["name"] = ext.Name ?? ext.Id,
                     ["browser"] = ext.Browser,
-                    ["reason"] = rule?.Reason ?? new LocText("")
-                }, valueShown: $"{ext.Browser} / {ext.Profile} / {ext.Id}", evidenceLabel: "Dossier Extensions du navigateur");
+                    ["reason"] = rule?.Reason ?? new LocText()
+                }, measured: $"{ext.Browser} / {ext.Profile} / {ext.Id}", source: "Dossier Extensions du navigateur");
             }
         }
     }

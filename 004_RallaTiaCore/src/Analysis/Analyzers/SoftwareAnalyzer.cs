@@ -61,8 +61,8 @@ public sealed class SoftwareAnalyzer : IAnalyzer
         // The threshold counts as reached: 15 enabled items with the default is reported.
         if (startupEnabled >= ctx.T("startupManyCount", 15))
         {
-            ctx.Add("sw.startup.many", localize: new() { ["count"] = startupEnabled },
-                value: $"{startupEnabled}", threshold: $"{ctx.T("startupManyCount", 15)}", source: "Run, dossiers Démarrage, StartupApproved",
+            ctx.Add("sw.startup.many", p: new() { ["count"] = startupEnabled },
+                measured: $"{startupEnabled}", threshold: $"{ctx.T("startupManyCount", 15)}", source: "Run, dossiers Démarrage, StartupApproved",
                 evidence: sw.Startup.Where(s => s.Enabled).Select(s => $"{s.Name} ({s.Location})"));
         }
     }

@@ -30,12 +30,12 @@ public sealed class StabilityAnalyzer : IAnalyzer
             var driver = st.Bsods.Select(b => b.SuspectedDriver).FirstOrDefault(d => d is not null);
 
             var f = ctx.Add("stab.bsod",
-                value: $"{st.Bsods.Count} BSOD / {days} j",
+                measured: $"{st.Bsods.Count} BSOD / {days} j",
                 threshold: null,
                 source: @"C:\Windows\Minidump + journal Système (BugCheck 1001)",
                 evidence: st.Bsods.OrderByDescending(b => b.TimeUtc).Select(b =>
                     $"{b.TimeUtc:yyyy-MM-dd HH:mm} — {b.StopCode} {b.StopCodeName} {(b.SuspectedDriver is null ? "" : "→ " + b.SuspectedDriver)} [{string.Join(", ", b.Parameters)}]"),
-                localize: new() { ["count"] = st.Bsods.Count, ["days"] = days, ["code"] = def?.Name ?? top.Key, ["explain"] = explain },
+                p: new() { ["count"] = st.Bsods.Count, ["days"] = days, ["code"] = def?.Name ?? top.Key, ["explain"] = explain },
                 severity: st.Bsods.Count >= ctx.T("bsodCritCount", 2) ? Severity.Critical : Severity.Warning);
             if (driver is not null) f.Tech.Evidence.Insert(0, $"Pilote suspect : {driver}");
             // Weight 4 needs both at least 5 BSODs and at least 3 distinct codes, e.g. 6 crashes
@@ -52,8 +52,8 @@ public sealed class StabilityAnalyzer : IAnalyzer
             // every WHEA entry.
             var summaryEvidence = serious.Count > 0 ? serious : st.Whea;
             ctx.Add(serious.Count > 0 ? "stab.whea" : "stab.whea.corrected",
-                value: null, threshold: null, source: "Journal Système : WHEA-Logger", evidence: st.Whea.Select(w => $"{w.Source} {w.EventId} ×{w.Count} (dernier {w.LastUtc:yyyy-MM-dd}) {w.Sample}"),
-                localize: new() { ["count"] = summaryEvidence.Sum(w => w.Count), ["days"] = days });
+                measured: null, threshold: null, source: "Journal Système : WHEA-Logger", evidence: st.Whea.Select(w => $"{w.Source} {w.EventId} ×{w.Count} (dernier {w.LastUtc:yyyy-MM-dd}) {w.Sample}"),
+                p: new() { ["count"] = summaryEvidence.Sum(w => w.Count), ["days"] = days });
         }
 
         // --- Kernel-Power 41 sans BSOD associé (arrêt brutal probable) ---
@@ -62,30 +62,30 @@ public sealed class StabilityAnalyzer : IAnalyzer
         // it; the evidence still lists every 41 event.
         if (hardOnly > 0)
         {
-            ctx.Add("stab.kernelpower", value: null, threshold: null, source: "Journal Système : Kernel-Power 41",
+            ctx.Add("stab.kernelpower", measured: null, threshold: null, source: "Journal Système : Kernel-Power 41",
                 evidence: st.KernelPower41.OrderByDescending(t => t).Select(t => t.ToString("yyyy-MM-dd HH:mm")),
                 severity: hardOnly >= ctx.T("kernelPowerCritCount", 3) ? Severity.Critical : Severity.Warning,
-                localize: new() { ["count"] = hardOnly, ["days"] = days });
+                p: new() { ["count"] = hardOnly, ["days"] = days });
         }
 
         // --- TDR GPU ---
         if (st.GpuTdr.Count > 0)
         {
             int tdr = st.GpuTdr.Sum(w => w.Count);
-            ctx.Add("stab.tdr", value: null, threshold: null, source: "Journal Système : Display 4101 / nvlddmkm / amdkmdag",
+            ctx.Add("stab.tdr", measured: null, threshold: null, source: "Journal Système : Display 4101 / nvlddmkm / amdkmdag",
                 evidence: st.GpuTdr.Select(w => $"{w.Source} {w.EventId} ×{w.Count} (dernier {w.LastUtc:yyyy-MM-dd})"),
                 severity: tdr >= ctx.T("tdrCritCount", 3) ? Severity.Critical : Severity.Warning,
-                localize: new() { ["count"] = tdr, ["days"] = days });
+                p: new() { ["count"] = tdr, ["days"] = days });
         }
 
         // --- Erreurs disque du journal Système (distinctes de SMART) ---
         if (st.DiskErrors.Count > 0)
         {
             int de = st.DiskErrors.Sum(w => w.Count);
-            ctx.Add("stab.diskerrors", value: null, threshold: null, source: "Journal Système : disk / Ntfs / stornvme / storahci",
+            ctx.Add("stab.diskerrors", measured: null, threshold: null, source: "Journal Système : disk / Ntfs / stornvme / storahci",
                 evidence: st.DiskErrors.Select(w => $"{w.Source} {w.EventId} ×{w.Count} (dernier {w.LastUtc:yyyy-MM-dd}) {w.Sample}"),
                 severity: de >= ctx.T("diskErrorsCritCount", 10) ? Severity.Critical : Severity.Warning,
-                localize: new() { ["count"] = de, ["days"] = days });
+                p: new() { ["count"] = de, ["days"] = days });
         }
 
         // --- Indice de fiabilité bas ---
@@ -93,8 +93,8 @@ public sealed class StabilityAnalyzer : IAnalyzer
         {
             // The critical cut at 2 is fixed, while the warning cut comes from the thresholds.
             ctx.Add("stab.reliability",
-                value: $"{idx:0.0}/10", threshold: $"{ctx.T("reliabilityWarn", 5)}/10",
-                source: "Win32_ReliabilityStabilityMetrics", localize: new() { ["index"] = Math.Round(idx, 1) },
+                measured: $"{idx:0.0}/10", threshold: $"{ctx.T("reliabilityWarn", 5)}/10",
+                source: "Win32_ReliabilityStabilityMetrics", p: new() { ["index"] = Math.Round(idx, 1) },
                 severity: idx < 2 ? Severity.Critical : Severity.Warning);
         }
 
@@ -103,9 +103,9 @@ public sealed class StabilityAnalyzer : IAnalyzer
         {
             // At most 10 applications are reported, taken in source order among those at or above
             // the threshold.
-            ctx.Add("stab.appcrash", key: crash.Application, value: $"{crash.Count}× — module {crash.FaultingModule}",
+            ctx.Add("stab.appcrash", instance: crash.Application, measured: $"{crash.Count}× — module {crash.FaultingModule}",
                 threshold: null, source: "Journal Application : Application Error 1000",
-                localize: new()
+                p: new()
                 {
                     ["app"] = crash.Application, ["count"] = crash.Count, ["days"] = days, ["module"] = crash.FaultingModule ?? "?"
                 });
@@ -115,8 +115,8 @@ public sealed class StabilityAnalyzer : IAnalyzer
         if (st.ThrottlingEvents >= ctx.T("firmwareLimitInfoCount", 10))
         {
             // The threshold counts as reached, so 10 events with the default is reported.
-            ctx.Add("hw.cpu.throttling", value: $"{st.ThrottlingEvents}", threshold: $"{ctx.T("firmwareLimitInfoCount", 10)}",
-                source: "Journal Système : Kernel-Processor-Power 37", localize: new() { ["count"] = st.ThrottlingEvents, ["days"] = days });
+            ctx.Add("hw.cpu.throttling", measured: $"{st.ThrottlingEvents}", threshold: $"{ctx.T("firmwareLimitInfoCount", 10)}",
+                source: "Journal Système : Kernel-Processor-Power 37", p: new() { ["count"] = st.ThrottlingEvents, ["days"] = days });
         }
     }
 }

@@ -25,33 +25,33 @@ public sealed class StorageAnalyzer : IAnalyzer
 
             // SMART : échec prédictif (le signal le plus fiable Windows-natif)
             if (sm.PredictFailure == true)
-                ctx.Add("storage.smart.predictfail", key: key, localize: shared,
-                    value: "PredictFailure = true", threshold: null, source: src);
+                ctx.Add("storage.smart.predictfail", instance: key, p: shared,
+                    measured: "PredictFailure = true", threshold: null, source: src);
 
             // État global du disque
             if (d.HealthStatus == "Unhealthy")
-                ctx.Add("storage.health.unhealthy", key: key, localize: shared,
-                    value: $"HealthStatus = {d.HealthStatus} / {d.OperationalStatus}", threshold: null, source: "MSFT_PhysicalDisk");
+                ctx.Add("storage.health.unhealthy", instance: key, p: shared,
+                    measured: $"HealthStatus = {d.HealthStatus} / {d.OperationalStatus}", threshold: null, source: "MSFT_PhysicalDisk");
             else if (d.HealthStatus == "Warning")
-                ctx.Add("storage.health.warning", key: key, localize: shared,
-                    value: $"HealthStatus = {d.HealthStatus} / {d.OperationalStatus}", threshold: null, source: "MSFT_PhysicalDisk");
+                ctx.Add("storage.health.warning", instance: key, p: shared,
+                    measured: $"HealthStatus = {d.HealthStatus} / {d.OperationalStatus}", threshold: null, source: "MSFT_PhysicalDisk");
 
             // Statut critique NVMe
             if (sm.CriticalWarning is > 0)
             {
                 // The pattern above proves CriticalWarning is non-null here.
-                ctx.Add("storage.smart.nvmecritical", key: key, localize: shared,
-                    value: $"Critical Warning = 0x{sm.CriticalWarning:X2}", threshold: null, source: "NVMe SMART/Health log (02h)",
+                ctx.Add("storage.smart.nvmecritical", instance: key, p: shared,
+                    measured: $"Critical Warning = 0x{sm.CriticalWarning:X2}", threshold: null, source: "NVMe SMART/Health log (02h)",
                     evidence: DecodeNvmeWarning(sm.CriticalWarning!.Value));
             }
 
             // Secteurs en attente / non corrigibles
             if (sm.PendingSectors is > 0)
-                ctx.Add("storage.smart.pending", key: key, localize: Merge(shared, "count", sm.PendingSectors),
-                    value: $"{sm.PendingSectors}", threshold: "0", source: "SMART C5 (Current Pending Sector)");
+                ctx.Add("storage.smart.pending", instance: key, p: Merge(shared, "count", sm.PendingSectors),
+                    measured: $"{sm.PendingSectors}", threshold: "0", source: "SMART C5 (Current Pending Sector)");
             if (sm.UncorrectableSectors is > 0)
-                ctx.Add("storage.smart.uncorrectable", key: key, localize: Merge(shared, "count", sm.UncorrectableSectors),
-                    value: $"{sm.UncorrectableSectors}", threshold: "0", source: "SMART C6 / BB");
+                ctx.Add("storage.smart.uncorrectable", instance: key, p: Merge(shared, "count", sm.UncorrectableSectors),
+                    measured: $"{sm.UncorrectableSectors}", threshold: "0", source: "SMART C6 / BB");
 
             // Secteurs réalloués
             if (sm.ReallocatedSectors is > 0)
@@ -59,17 +59,17 @@ public sealed class StorageAnalyzer : IAnalyzer
                 // The threshold shown is the critical limit only when it is reached; otherwise it
                 // is "0".
                 bool seriously = sm.ReallocatedSectors >= ctx.T("reallocatedCrit", 50);
-                ctx.Add("storage.smart.reallocated", key: key,
-                    localize: Merge(shared, "count", sm.ReallocatedSectors),
-                    value: $"{sm.ReallocatedSectors}", threshold: seriously ? $"{ctx.T("reallocatedCrit", 50)}" : "0",
+                ctx.Add("storage.smart.reallocated", instance: key,
+                    p: Merge(shared, "count", sm.ReallocatedSectors),
+                    measured: $"{sm.ReallocatedSectors}", threshold: seriously ? $"{ctx.T("reallocatedCrit", 50)}" : "0",
                     source: "SMART 05 (Reallocated Sectors Count)",
                     severity: seriously ? Severity.Critical : Severity.Warning);
             }
 
             // Erreurs média NVMe
             if (sm.MediaErrors is > 0)
-                ctx.Add("storage.smart.mediaerrors", key: key, localize: Merge(shared, "count", sm.MediaErrors),
-                    value: $"{sm.MediaErrors}", threshold: "0", source: "NVMe Media and Data Integrity Errors");
+                ctx.Add("storage.smart.mediaerrors", instance: key, p: Merge(shared, "count", sm.MediaErrors),
+                    measured: $"{sm.MediaErrors}", threshold: "0", source: "NVMe Media and Data Integrity Errors");
 
             // Usure
             if (sm.WearPercent is { } wear)
@@ -77,25 +77,25 @@ public sealed class StorageAnalyzer : IAnalyzer
                 // The critical check runs first, so a disk gets at most one wear finding.
                 // Remaining is clamped at 0 when wear is over 100, e.g. 103 gives 0.
                 if (wear >= ctx.T("ssdWearCritPct", 95))
-                    ctx.Add("storage.smart.wear", key: key,
-                        localize: Merge(shared, "remaining", Math.Max(0, 100 - wear)),
-                        value: $"{wear} % utilisé", threshold: $"{ctx.T("ssdWearCritPct", 95)} %", source: src,
+                    ctx.Add("storage.smart.wear", instance: key,
+                        p: Merge(shared, "remaining", Math.Max(0, 100 - wear)),
+                        measured: $"{wear} % utilisé", threshold: $"{ctx.T("ssdWearCritPct", 95)} %", source: src,
                         severity: Severity.Critical);
                 else if (wear >= ctx.T("ssdWearWarnPct", 80))
-                    ctx.Add("storage.smart.wear", key: key,
-                        localize: Merge(shared, "remaining", 100 - wear),
-                        value: $"{wear} % utilisé", threshold: $"{ctx.T("ssdWearWarnPct", 80)} %", source: src);
+                    ctx.Add("storage.smart.wear", instance: key,
+                        p: Merge(shared, "remaining", 100 - wear),
+                        measured: $"{wear} % utilisé", threshold: $"{ctx.T("ssdWearWarnPct", 80)} %", source: src);
             }
 
             // Réserve de secours
             if (sm.AvailableSparePercent is { } spare && sm.AvailableSpareThreshold is { } thr && spare <= thr)
-                ctx.Add("storage.smart.spare", key: key, localize: Merge(shared, "spare", spare),
-                    value: $"{spare} %", threshold: $"{thr} %", source: "NVMe Available Spare");
+                ctx.Add("storage.smart.spare", instance: key, p: Merge(shared, "spare", spare),
+                    measured: $"{spare} %", threshold: $"{thr} %", source: "NVMe Available Spare");
 
             // Erreurs CRC
             if (sm.CrcErrors is { } crc && crc >= ctx.T("crcErrorsWarn", 10))
-                ctx.Add("storage.smart.crc", key: key, localize: Merge(shared, "count", crc),
-                    value: $"{crc}", threshold: $"{ctx.T("crcErrorsWarn", 10)}", source: "SMART C7 (UltraDMA CRC Error Count)");
+                ctx.Add("storage.smart.crc", instance: key, p: Merge(shared, "count", crc),
+                    measured: $"{crc}", threshold: $"{ctx.T("crcErrorsWarn", 10)}", source: "SMART C7 (UltraDMA CRC Error Count)");
 
             // Température
             if (sm.TemperatureC is { } temp)
@@ -107,19 +107,19 @@ public sealed class StorageAnalyzer : IAnalyzer
                                  : isHdd                ? ctx.T("hddTempWarnC", 55)
                                  : ctx.T("sataSsdTempWarnC", 65);
                 if (temp >= threshold)
-                    ctx.Add("storage.temp.high", key: key, localize: Merge(shared, "temp", temp),
-                        value: $"{temp} °C", threshold: $"{threshold} °C", source: src);
+                    ctx.Add("storage.temp.high", instance: key, p: Merge(shared, "temp", temp),
+                        measured: $"{temp} °C", threshold: $"{threshold} °C", source: src);
             }
 
             // Attributs en échec
             foreach (var a in sm.Attributes.Where(a => a.Failing))
-                ctx.Add("storage.smart.attrfail", key: $"{key}-{a.Id}", localize: Merge(Merge(shared, "attr", a.Name), "id", $"{a.Id:X2}"),
-                    value: $"{a.Current} (pire {a.Worst})", threshold: $"{a.Threshold}", source: "SMART");
+                ctx.Add("storage.smart.attrfail", instance: $"{key}-{a.Id}", p: Merge(Merge(shared, "attr", a.Name), "id", $"{a.Id:X2}"),
+                    measured: $"{a.Current} (pire {a.Worst})", threshold: $"{a.Threshold}", source: "SMART");
 
             // HDD en tant que disque système (info)
             if (d.IsSystemDisk && string.Equals(d.MediaType, "HDD", StringComparison.OrdinalIgnoreCase))
-                ctx.Add("storage.system.hdd", key: key, localize: shared,
-                    value: $"{d.MediaType} ({d.BusType})", threshold: null, source: "MSFT_PhysicalDisk.MediaType");
+                ctx.Add("storage.system.hdd", instance: key, p: shared,
+                    measured: $"{d.MediaType} ({d.BusType})", threshold: null, source: "MSFT_PhysicalDisk.MediaType");
         }
 
         // --- Espace libre ---
@@ -141,23 +141,23 @@ public sealed class StorageAnalyzer : IAnalyzer
                 double crit = ctx.T("sysFreeCritGb", 10), warn = ctx.T("sysFreeWarnGb", 25);
                 // Critical is tested before warning, so one volume gets at most one space finding.
                 if (freeGb < crit)
-                    ctx.Add("storage.space.critical", key: loc, localize: shared,
-                        value: $"{Localized.FormatBytes(v.FreeBytes, "fr")} ({v.FreePercent:0} %)", threshold: $"{crit} Go", source: "Win32_Volume");
+                    ctx.Add("storage.space.critical", instance: loc, p: shared,
+                        measured: $"{Localized.FormatBytes(v.FreeBytes, "fr")} ({v.FreePercent:0} %)", threshold: $"{crit} Go", source: "Win32_Volume");
                 else if (freeGb < warn)
-                    ctx.Add("storage.space.low", key: loc, localize: shared,
-                        value: $"{Localized.FormatBytes(v.FreeBytes, "fr")} ({v.FreePercent:0} %)", threshold: $"{warn} Go", source: "Win32_Volume");
+                    ctx.Add("storage.space.low", instance: loc, p: shared,
+                        measured: $"{Localized.FormatBytes(v.FreeBytes, "fr")} ({v.FreePercent:0} %)", threshold: $"{warn} Go", source: "Win32_Volume");
             }
             // Volume de données : seuil plus bas (5 %)
             else if (v.FreePercent < ctx.T("dataFreeWarnPct", 5))
             {
-                ctx.Add("storage.space.datalow", key: loc, localize: shared,
-                    value: $"{v.FreePercent:0} %", threshold: "5 %", source: "Win32_Volume");
+                ctx.Add("storage.space.datalow", instance: loc, p: shared,
+                    measured: $"{v.FreePercent:0} %", threshold: "5 %", source: "Win32_Volume");
             }
 
             // Only an explicit true is reported; null is treated as not set.
             if (v.DirtyBit == true)
-                ctx.Add("storage.dirty", key: loc, localize: shared,
-                    value: "DirtyBitSet = true", threshold: null, source: "Win32_Volume.DirtyBitSet");
+                ctx.Add("storage.dirty", instance: loc, p: shared,
+                    measured: "DirtyBitSet = true", threshold: null, source: "Win32_Volume.DirtyBitSet");
         }
 
         // --- Fichiers temporaires récupérables ---
@@ -166,8 +166,8 @@ public sealed class StorageAnalyzer : IAnalyzer
             // This fires once RecoverableBytes reaches recoverableInfoGb × 1024³; the default of 5
             // gives 5,368,709,120 bytes.
             ctx.Add("storage.recoverable",
-                value: null, threshold: null, source: "Analyse des dossiers",
-                localize: new() { ["size"] = Localized.Bytes(st.Cleanup.RecoverableBytes) },
+                measured: null, threshold: null, source: "Analyse des dossiers",
+                p: new() { ["size"] = Localized.Bytes(st.Cleanup.RecoverableBytes) },
                 evidence: new[]
                 {
                     $"Temp utilisateur : {Localized.FormatBytes(st.Cleanup.UserTempBytes, "fr")}",

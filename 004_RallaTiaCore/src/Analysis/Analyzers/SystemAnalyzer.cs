@@ -21,54 +21,54 @@ public sealed class SystemAnalyzer : IAnalyzer
             if (os.IsSupported == false)
             {
                 ctx.Add(os.IsWindows11 ? "os.build.unsupported" : "os.unsupported",
-                        data: new() { ["os"] = osLabel, ["end"] = os.SupportEnd?.ToString("dd/MM/yyyy") ?? "?" },
-                        display: osLabel, expected: os.SupportEnd?.ToString("yyyy-MM-dd"),
+                        p: new() { ["os"] = osLabel, ["end"] = os.SupportEnd?.ToString("dd/MM/yyyy") ?? "?" },
+                        measured: osLabel, threshold: os.SupportEnd?.ToString("yyyy-MM-dd"),
                         source: "Cycle de vie Microsoft (liste intégrée aux règles)");
             }
             else if (os.SupportEnd is { } end && (end - DateTime.UtcNow).TotalDays <= ctx.T("supportEndingDays", 60))
             {
                 // The day count is truncated and floored at 0, so 45.8 days gives 45.
-                ctx.Add("os.support.ending", data: new() { ["os"] = osLabel, ["end"] = end.ToString("dd/MM/yyyy"),
+                ctx.Add("os.support.ending", p: new() { ["os"] = osLabel, ["end"] = end.ToString("dd/MM/yyyy"),
                             ["days"] = Math.Max(0, (int)(end - DateTime.UtcNow).TotalDays) },
-                        display: osLabel, expected: end.ToString("yyyy-MM-dd"),
+                        measured: osLabel, threshold: end.ToString("yyyy-MM-dd"),
                         source: "Cycle de vie Microsoft (liste intégrée aux règles)");
             }
 
             if (os.Modifications.UnofficialBuild.Count > 0)
-                ctx.Add("os.unofficial", data: new() { ["name"] = os.Modifications.UnofficialBuild[0].Name },
-                        source: "Marqueurs fichiers/registre", detail: os.Modifications.UnofficialBuild.Select(e => $"{e.Name}: {e.Detail}"));
+                ctx.Add("os.unofficial", p: new() { ["name"] = os.Modifications.UnofficialBuild[0].Name },
+                        source: "Marqueurs fichiers/registre", evidence: os.Modifications.UnofficialBuild.Select(e => $"{e.Name}: {e.Detail}"));
 
             if (os.Activation.Activated == false)
-                ctx.Add("os.notactivated", display: os.Activation.Status, source: "SoftwareLicensingProduct.LicenseStatus");
+                ctx.Add("os.notactivated", measured: os.Activation.Status, source: "SoftwareLicensingProduct.LicenseStatus");
 
             // With default thresholds, 1–2 tweaks give Info with weight 1, 3–7 give Warning with
             // weight 3, and 8 or more give Warning with weight 6.
             int tweaks = os.Modifications.Tweaks.Count;
             if (tweaks > 0)
-                ctx.Add("os.tweaks", data: new() { ["count"] = tweaks },
+                ctx.Add("os.tweaks", p: new() { ["count"] = tweaks },
                             source: "Registre / bcdedit",
-                            detail: os.Modifications.Tweaks.Select(e => $"{e.Name}: {e.Detail}"),
+                            evidence: os.Modifications.Tweaks.Select(e => $"{e.Name}: {e.Detail}"),
                             severity: tweaks >= ctx.T("tweaksWarnCount", 3) ? Severity.Warning : Severity.Info)
                         .ReinstallWeight = tweaks >= ctx.T("tweaksHeavyCount", 8) ? 6 : tweaks >= ctx.T("tweaksWarnCount", 3) ? 3 : 1;
             if (os.Modifications.DisabledCoreServices.Count > 0)
-                ctx.Add("os.coreservices.disabled", data: new() { ["services"] = string.Join(", ", os.Modifications.DisabledCoreServices.Select(s => s.Name)) },
+                ctx.Add("os.coreservices.disabled", p: new() { ["services"] = string.Join(", ", os.Modifications.DisabledCoreServices.Select(s => s.Name)) },
                         source: "Win32_Service.StartMode",
-                        detail: os.Modifications.DisabledCoreServices.Select(e => $"{e.Name}: {e.Detail}"));
+                        evidence: os.Modifications.DisabledCoreServices.Select(e => $"{e.Name}: {e.Detail}"));
 
             // Démarrage lent (temps de démarrage totaux depuis Diagnostics-Performance/Operational, ID 100).
             if (os.Boot.TotalSeconds is { } bootS && bootS >= ctx.T("bootSlowSeconds", 60))
-                ctx.Add("perf.boot.slow", data: new() { ["total"] = Math.Round(bootS), ["fw"] = os.Boot.FirmwareSeconds is { } fw ? Math.Round(fw) : "?", ["win"] = os.Boot.WindowsSeconds is { } win ? Math.Round(win) : "?", ["apps"] = os.Boot.AppsSeconds is { } apps ? Math.Round(apps) : "?" },
-                        display: $"{bootS:0} s", expected: $"{ctx.T("bootSlowSeconds", 60)} s",
-                        source: "Diagnostics-Performance 100 + FwPOSTTime", detail: os.Boot.SlowItems.Select(x => $"{x.Name} : +{x.DelaySeconds:0.#} s ({x.Count}×)"));
+                ctx.Add("perf.boot.slow", p: new() { ["total"] = Math.Round(bootS), ["fw"] = os.Boot.FirmwareSeconds is { } fw ? Math.Round(fw) : "?", ["win"] = os.Boot.WindowsSeconds is { } win ? Math.Round(win) : "?", ["apps"] = os.Boot.AppsSeconds is { } apps ? Math.Round(apps) : "?" },
+                        measured: $"{bootS:0} s", threshold: $"{ctx.T("bootSlowSeconds", 60)} s",
+                        source: "Diagnostics-Performance 100 + FwPOSTTime", evidence: os.Boot.SlowItems.Select(x => $"{x.Name} : +{x.DelaySeconds:0.#} s ({x.Count}×)"));
 
             if (os.PendingReboot)
                 ctx.Add("os.pendingreboot", source: "Registre (CBS, WindowsUpdate, PendingFileRenameOperations)",
-                        detail: os.PendingRebootReasons);
+                        evidence: os.PendingRebootReasons);
 
             // The threshold is in days and is compared in hours, so 14 days is 336 h. The display
             // rounds but the data floors, so 20.6 days shows "21 j" with days = 20.
             if (os.UptimeHours is { } h && h >= ctx.T("uptimeInfoDays", 14) * 24)
-                ctx.Add("os.uptime.long", data: new() { ["days"] = Math.Floor(h / 24) }, display: $"{h / 24:0} j", expected: $"{ctx.T("uptimeInfoDays", 14)} j",
+                ctx.Add("os.uptime.long", p: new() { ["days"] = Math.Floor(h / 24) }, measured: $"{h / 24:0} j", threshold: $"{ctx.T("uptimeInfoDays", 14)} j",
                         source: "Win32_OperatingSystem.LastBootUpTime");
 
             // Only checked on UEFI firmware. A null SecureBoot or any other firmware type skips
@@ -85,16 +85,16 @@ public sealed class SystemAnalyzer : IAnalyzer
         if (upd is not null)
         {
             if (upd.DaysSinceLastInstall is { } d && d >= ctx.T("updatesStaleDays", 60))
-                ctx.Add("updates.stale", data: new() { ["days"] = d }, display: $"{d} j", expected: $"{ctx.T("updatesStaleDays", 60)} j",
+                ctx.Add("updates.stale", p: new() { ["days"] = d }, measured: $"{d} j", threshold: $"{ctx.T("updatesStaleDays", 60)} j",
                         source: "Microsoft.Update.Session (historique)");
             // Only titles that failed at least twice count. The HResult shown comes from the first
             // failure in each group.
             var repeated = upd.RecentFailures.GroupBy(f => f.Title).Where(g => g.Count() >= 2).ToList();
             if (repeated.Count > 0)
-                ctx.Add("updates.failing", data: new() { ["count"] = repeated.Count }, source: "Microsoft.Update.Session (historique)",
-                        detail: repeated.Select(g => $"{g.Key} — {g.Count()}× ({g.First().HResult})"));
+                ctx.Add("updates.failing", p: new() { ["count"] = repeated.Count }, source: "Microsoft.Update.Session (historique)",
+                        evidence: repeated.Select(g => $"{g.Key} — {g.Count()}× ({g.First().HResult})"));
             if (upd.UpdatesPausedOrBlocked == true)
-                ctx.Add("updates.blocked", source: @"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", detail: upd.BlockingPolicies);
+                ctx.Add("updates.blocked", source: @"HKLM\SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", evidence: upd.BlockingPolicies);
         }
 
         var rt = ctx.Report.Software?.Runtimes;
@@ -109,7 +109,7 @@ public sealed class SystemAnalyzer : IAnalyzer
             // gets its own finding keyed by its name.
             foreach (var p in per.Printers.Where(p => p.ErrorJobs > 0 || p.JobsInQueue >= ctx.T("printQueueStuckJobs", 5)))
                 ctx.Add("per.printer.stuck", p.Name, new() { ["printer"] = p.Name, ["jobs"] = p.JobsInQueue },
-                        display: $"{p.JobsInQueue} travaux, {p.ErrorJobs} en erreur", source: "Win32_PrintJob");
+                        measured: $"{p.JobsInQueue} travaux, {p.ErrorJobs} en erreur", source: "Win32_PrintJob");
         }
     }
 
