@@ -56,7 +56,7 @@ public sealed class ApiClient : IDisposable
         };
         // The trailing slash makes relative paths such as "api/rules.php" resolve under the base
         // address instead of replacing its last segment.
-        _http = new HttpClient(handler) { BaseAddress = new Uri("https://server.example".TrimEnd('/') + "/") };
+        _http = new HttpClient(handler) { BaseAddress = new Uri(BuildConfig.ServerBaseUrl.TrimEnd('/') + "/") };
         _http.Timeout = TimeSpan.FromSeconds(60);
         // Garde-fou de taille pour les réponses des API côté client.
         _http.MaxResponseContentBufferSize = 16L * 1024 * 1024;
@@ -99,7 +99,7 @@ public sealed class ApiClient : IDisposable
         catch { throw new SecurityException("Réponse du serveur illisible."); }
         // The signature is checked before anything inside the envelope is read. Nonce, timestamp
         // and Ok are taken only from the verified content.
-        if (env is null || !env.Verify("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAExXtYzFWE65dvIVbiaXpZ9QW0r+hsisTI4UaTwRWTpd4K9e0YLoatCBkb/r2iXIuhlKdPW4KR/igb6tmTw1NbsQ=="))
+        if (env is null || !Signatures.Verify(env, BuildConfig.ServerPublicKey))
             throw new SecurityException("Signature de la réponse invalide : réponse rejetée.");
 
         var wrapped = env.Open<ServerResponse<T>>() ?? throw new SecurityException("Contenu signé vide.");
@@ -210,7 +210,7 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>Récupère le dernier manifeste de règles signé et l'installe s'il est plus récent.</summary>
-    public async Task<bool> UpdateRulesAsync(CancellationToken ct)
+    public async Task<bool> UpdateRulesAsync(CancellationToken ct = default)
     {
         string nonce = NewNonce();
         string json = await _http.GetStringAsync("api/rules.php?nonce=" + nonce, ct);
@@ -225,7 +225,7 @@ public sealed class ApiClient : IDisposable
     /// <summary>
     /// Met à jour le catalogue d'images matériel référencé par les règles courantes.
     /// </summary>
-    public async Task EnsureHardwareCatalogAsync(CancellationToken ct)
+    public async Task EnsureHardwareCatalogAsync(CancellationToken ct = default)
     {
         var rules = RulesProvider.Current;
         string file = rules.HardwareImages.Catalog;
@@ -280,7 +280,7 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>Renvoie le manifeste de la version en ligne si elle est plus récente (rien si non configuré).</summary>
-    public async Task<ReleaseManifest?> CheckUpdateAsync(CancellationToken ct)
+    public async Task<ReleaseManifest?> CheckUpdateAsync(CancellationToken ct = default)
     {
         if (!BuildConfig.UpdatesEnabled) return null;
         string nonce = NewNonce();
@@ -291,7 +291,7 @@ public sealed class ApiClient : IDisposable
         // signature was checked.
         byte[] manifestBytes = Convert.FromBase64String(signed.Manifest);
         // Signature vérifiée sur les octets EXACTS du manifeste intégré à la réponse
-        if (!Signatures.VerifyFile(manifestBytes, signed.ManifestSig, "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3LE2Ntbu3ETnN646/t2SnIurwL18ZZZz3/UG4JDN2VCAyaTsErbsLFpldthzEpNea8ZTYIJDv6g+vAZdphdx/g=="))
+        if (!Signatures.VerifyFile(manifestBytes, signed.ManifestSig, BuildConfig.ReleasePublicKey))
             throw new SecurityException("Manifeste de mise à jour non signé par la clé de publication.");
         // Returns null unless both versions parse and the remote one is strictly greater. For
         // example, remote 1.2.0 against local 1.2.0 gives null.
@@ -301,7 +301,7 @@ public sealed class ApiClient : IDisposable
     }
 
     /// <summary>Télécharge l'exécutable, vérifie taille + SHA-256 contre le manifeste signé.</summary>
-    public async Task<string> DownloadUpdateAsync(ReleaseManifest m, IProgress<double>? progress, CancellationToken ct)
+    public async Task<string> DownloadUpdateAsync(ReleaseManifest m, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         // L'URL vient du manifeste signé : on n'accepte que le même hôte que l'API.
         var exeUri = new Uri(_http.BaseAddress!, m.ExeUrl);

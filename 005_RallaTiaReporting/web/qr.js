@@ -1,0 +1,1 @@
+/* Placeholder: the report page calls nothing from this file. */
