@@ -400,7 +400,7 @@ public sealed class HardwareCollector : CollectorBase
             if (q is long ql and > 0) return ql;
             if (q is byte[] qb && qb.Length >= 8) return BitConverter.ToInt64(qb, 0);
             var m = Reg.Value(RegistryHive.LocalMachine, key, "HardwareInformation.MemorySize");
-            if (m is int mi and > 0) return (uint)mi;
+            if (m is int mi and not 0) return (uint)mi;
             // A binary DWORD is read unsigned.
             if (m is byte[] mb && mb.Length >= 4) return BitConverter.ToUInt32(mb, 0);
         }

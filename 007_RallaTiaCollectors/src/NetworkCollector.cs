@@ -147,14 +147,18 @@ public sealed class NetworkCollector : CollectorBase
         ctx.Status(Id, "Accès Internet", 0.85);
         ctx.Safe(Id, () =>
         {
-            using var first = new TcpClient();
-            // Wait returns false after 3 s without connecting. The second server is tried only
-            // then, so the worst case is about 6 s.
-            bool reachable = first.ConnectAsync(IPAddress.Parse("1.1.1.1"), 443).Wait(TimeSpan.FromSeconds(3)) && first.Connected;
-            if (!reachable)
+            // The scan's "net.targets" option replaces the public servers (address[:port], 443 by
+            // default). Each server gets 3 s, and a refused connection moves on to the next one.
+            bool reachable = false;
+            foreach (var target in ctx.Options.GetValueOrDefault(ScanContext.NetTargetsOption, "1.1.1.1,8.8.8.8")
+                         .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                using var second = new TcpClient();
-                reachable = second.ConnectAsync(IPAddress.Parse("8.8.8.8"), 443).Wait(TimeSpan.FromSeconds(3)) && second.Connected;
+                var ep = IPEndPoint.Parse(target);
+                if (ep.Port == 0) ep.Port = 443;
+                using var client = new TcpClient(ep.AddressFamily);
+                try { reachable = client.ConnectAsync(ep).Wait(TimeSpan.FromSeconds(3)) && client.Connected; }
+                catch (AggregateException) { }
+                if (reachable) break;
             }
             net.InternetReachable = reachable;
         });

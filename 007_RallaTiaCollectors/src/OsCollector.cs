@@ -425,7 +425,7 @@ public sealed class OsCollector : CollectorBase
         try
         {
             foreach (string f in Directory.EnumerateFiles(root, "*",
-                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
+                new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
             {
                 // Only leaf file names are kept, so tasks in subfolders match by name alone. A
                 // failure partway keeps the names already collected.

@@ -74,7 +74,8 @@ public sealed class StabilityCollector : CollectorBase
             // WMI renvoie 0–10 (parfois des valeurs négatives pour les indices « non disponibles »).
             // On part de la lecture la plus récente encore valable puis on retient le jour le plus
             // défavorable de la fenêtre, qui résume mieux la période qu'une moyenne d'index.
-            var samples = RallaTia.Core.Platform.Wmi.TryQuery("root\\cimv2", "SELECT SystemStabilityIndex, TimeGenerated FROM Win32_ReliabilityStabilityMetrics", Days)
+            var samples = RallaTia.Core.Platform.Wmi.TryQuery("root\\cimv2", "SELECT SystemStabilityIndex, TimeGenerated FROM Win32_ReliabilityStabilityMetrics WHERE TimeGenerated >= '"
+                    + System.Management.ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddDays(-Days)) + "'")
                 .Select(r => (d: r.Dbl("SystemStabilityIndex"), t: r.Date("TimeGenerated")))
                 .Where(r => r.d is >= 0 and <= 10 && r.t is { } t && t >= DateTime.Now.AddDays(-Days))
                 .OrderByDescending(r => r.t).ToList();

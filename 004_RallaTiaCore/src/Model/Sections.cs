@@ -355,3 +355,26 @@ public sealed class PerformanceLevel
     /// <summary>Value as a percentage of the median, when enough samples exist.</summary>
     public int? Percent { get; set; }
 }
+
+/// <summary>One sensor value read at one moment.</summary>
+public sealed class SensorReading
+{
+    public string Hardware { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "";
+    public double? Value { get; set; }
+    public string Unit { get; set; } = "";
+}
+
+/// <summary>Minimum, maximum and average of one sensor over a scan.</summary>
+public sealed class SensorStat
+{
+    public string Hardware { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Unit { get; set; } = "";
+    public double Min { get; set; }
+    public double Max { get; set; }
+    public double Avg { get; set; }
+    public int Samples { get; set; }
+}

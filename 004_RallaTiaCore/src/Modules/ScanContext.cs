@@ -27,6 +27,11 @@ public sealed class ScanContext
     public object? Sensors { get; init; }
     /// <summary>Settings of the run, e.g. "gpu.width", "gpu.height", "gpu.screen".</summary>
     public IReadOnlyDictionary<string, string> Options { get; init; } = new Dictionary<string, string>();
+
+    /// <summary>Option: comma-separated addresses that replace the public servers of the internet check and the network test.</summary>
+    public const string NetTargetsOption = "net.targets";
+    /// <summary>Option: base address that replaces BuildConfig.SpeedTestBase for the speed test.</summary>
+    public const string SpeedTestOption = "speed.base";
     public IProgress<ScanProgress>? Progress { get; init; }
 
     public void Status(string module, string message, double fraction) =>

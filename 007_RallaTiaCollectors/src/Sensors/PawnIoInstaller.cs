@@ -67,3 +67,6 @@ public static class PawnIoInstaller
         }
     }
 }
+
+/// <summary>Ishod instalacije PawnIO‑a.</summary>
+public enum PawnIoInstallResult { AlreadyInstalled, Ok, InstalledRebootRequired, DownloadFailed, BadSignature, InstallFailed }

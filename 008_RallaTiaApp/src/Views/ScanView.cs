@@ -96,8 +96,7 @@ public partial class ScanView : UserControl, INavigable
             App.Log("PawnIO: " + result);
             PawnIoNote.Text = Loc.T("pawnio.result." + result);
             // A finished (or now-retried) install counts as ready.
-            return result is PawnIoInstallResult.AlreadyInstalled or PawnIoInstallResult.Installed
-                or PawnIoInstallResult.InstalledAfterRetry;
+            return result is PawnIoInstallResult.AlreadyInstalled or PawnIoInstallResult.Ok;
         }
         catch (Exception ex)
         {
