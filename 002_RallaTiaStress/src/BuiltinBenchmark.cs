@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using RallaTia.Collectors.Collectors;
 using RallaTia.Collectors.Sensors;
 using RallaTia.Core.Analysis;
 using RallaTia.Core.Model;

@@ -130,7 +130,7 @@ public sealed class GameTestsModule : IScanModule
             r.ComposedPercent = Math.Round(100.0 * modes.Count(f => f.PresentMode!.StartsWith("Composed", StringComparison.OrdinalIgnoreCase)) / modes.Count);
         }
 
-        List<LiveGameCapture.FrameRow> withSync = frames.Where(f => f.SyncInterval is >= 1).ToList();
+        List<LiveGameCapture.FrameRow> withSync = frames.Where(f => f.SyncInterval is not null).ToList();
         if (withSync.Count >= 100)
         {
             r.VSyncPercent = Math.Round(100.0 * withSync.Count(f => f.SyncInterval is >= 1) / withSync.Count);

@@ -134,7 +134,8 @@ float4 PS(VSOut i) : SV_Target {
             {
                 Width = 1280, Height = 720,
                 Format = Format.B8G8R8A8_UNorm,
-                Usage = Usage.RenderTargetOutput,
+                BufferUsage = Usage.RenderTargetOutput,
+                SampleDescription = new SampleDescription(1, 0),
                 BufferCount = 2,
                 Scaling = Scaling.Stretch,
                 SwapEffect = SwapEffect.FlipDiscard,

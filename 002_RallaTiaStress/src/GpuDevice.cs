@@ -44,8 +44,8 @@ public static class GpuDevice
         // D3D11 requires DriverType.Unknown when an explicit adapter is passed. CheckError throws
         // if neither 11.1 nor 11.0 is available.
         D3D11.D3D11CreateDevice(adapter, DriverType.Unknown,
-            DeviceCreationFlags.BgraSupport, featureLevels, out var device,
-            out var ctx).CheckError();
+            DeviceCreationFlags.BgraSupport, featureLevels, out ID3D11Device device,
+            out ID3D11DeviceContext ctx).CheckError();
         return (device, ctx);
     }
 

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Text.Json;
 using RallaTia.Collectors.Sensors;
 using RallaTia.Core.Config;
-using RallaTia.Core.Locale;
 using RallaTia.Core.Model;
 using RallaTia.Core.Modules;
 using RallaTia.Core.Platform;

@@ -7,7 +7,7 @@ namespace RallaTia.Stress;
 /// Un champ absent est nul (capteur non disponible).
 /// </summary>
 public sealed record LiveStats(
-    string Target,
+    string? Target,
     TimeSpan Elapsed,
     double? Fps,
     double? FrameTimeMs,
@@ -25,4 +25,4 @@ public sealed record LiveStats(
     double? VramUsedMb,
     double? RamUsedPct,
     double? LatencyMs,
-    string PresentMode);
+    string? PresentMode);

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using RallaTia.Collectors.Native;
 using RallaTia.Collectors.Sensors;
+using RallaTia.Core.Config;
 using RallaTia.Core.Model;
 
 namespace RallaTia.Stress;
@@ -90,8 +91,8 @@ public sealed class StressGuard : IDisposable
         if (bat.BatteryFlag == 128) return null; // pas de batterie
         if (bat.ACLineStatus == 0) return "Le PC est sur batterie : branchez le chargeur pour lancer les stress tests.";
         // 255 means the charge level is unknown and is not treated as low.
-        if (bat.BatteryLifePercent != 255 && bat.BatteryLifePercent < Defaults.MinBatteryPercent)
-            return $"Batterie à {bat.BatteryLifePercent} % : laissez-la charger au-dessus de {Defaults.MinBatteryPercent} %.";
+        if (bat.BatteryLifePercent != 255 && bat.BatteryLifePercent < BuildConfig.StressMinBatteryPercent)
+            return $"Batterie à {bat.BatteryLifePercent} % : laissez-la charger au-dessus de {BuildConfig.StressMinBatteryPercent} %.";
         return null;
     }
 
@@ -129,8 +130,8 @@ public sealed class StressGuard : IDisposable
                 lock (Timeline) { Timeline.Add(x); snapshot = x; }
                 OnSample?.Invoke(snapshot);
                 // A null temperature compares false, so a missing sensor never aborts.
-                if (s.CpuTempC >= 95d) Abort("aborted-temperature", $"CPU {s.CpuTempC:0} °C");
-                else if (s.GpuTempC >= 90d) Abort("aborted-temperature", $"GPU {s.GpuTempC:0} °C");
+                if (s.CpuTempC >= BuildConfig.CpuEmergencyTempC) Abort("aborted-temperature", $"CPU {s.CpuTempC:0} °C");
+                else if (s.GpuTempC >= BuildConfig.GpuEmergencyTempC) Abort("aborted-temperature", $"GPU {s.GpuTempC:0} °C");
                 var bat = BatteryProblem();
                 if (bat != null) Abort("aborted-battery", bat);
             }

@@ -20,11 +20,20 @@ public sealed class NetworkTest : IScanModule
         var net = ctx.Report.Tests.Network ??= new NetworkTests();
 
         var targets = new List<(string label, string host)>();
-        string? gw = GatewayAddress();
-        if (gw is not null) targets.Add(("gateway", gw));
-        targets.Add(("Cloudflare", "1.1.1.1"));
-        targets.Add(("Google", "8.8.8.8"));
-        targets.Add(("google.com", "www.google.com"));
+        // The scan's "net.targets" option replaces the gateway and the public servers, and its
+        // addresses are resolved in place of the public names below.
+        var local = ctx.Options.GetValueOrDefault(ScanContext.NetTargetsOption)?
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(t => IPEndPoint.TryParse(t, out var ep) ? ep.Address.ToString() : t).ToArray();
+        if (local is not null) targets.AddRange(local.Select(t => (t, t)));
+        else
+        {
+            string? gw = GatewayAddress();
+            if (gw is not null) targets.Add(("gateway", gw));
+            targets.Add(("Cloudflare", "1.1.1.1"));
+            targets.Add(("Google", "8.8.8.8"));
+            targets.Add(("google.com", "www.google.com"));
+        }
 
         int i = 0;
         foreach (var (label, host) in targets)
@@ -35,7 +44,7 @@ public sealed class NetworkTest : IScanModule
         }
 
         ctx.Status(Id, "Résolution DNS", 0.9);
-        foreach (string host in new[] { "www.microsoft.com", "www.wikipedia.org", "www.cloudflare.com", "store.steampowered.com" })
+        foreach (string host in local ?? ["www.microsoft.com", "www.wikipedia.org", "www.cloudflare.com", "store.steampowered.com"])
         {
             var sw = Stopwatch.StartNew();
             try

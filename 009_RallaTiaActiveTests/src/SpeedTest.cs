@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using RallaTia.Core.Config;
 using RallaTia.Core.Model;
 using RallaTia.Core.Modules;
 
@@ -25,7 +26,7 @@ public sealed class SpeedTest : IScanModule
         // Eight connections per server leave room for the 4 parallel streams.
         using var http = new HttpClient(new SocketsHttpHandler { MaxConnectionsPerServer = 8, PooledConnectionLifetime = TimeSpan.FromMinutes(1) })
         {
-            BaseAddress = new Uri("https://speed.cloudflare.com"),
+            BaseAddress = new Uri(ctx.Options.GetValueOrDefault(ScanContext.SpeedTestOption, BuildConfig.SpeedTestBase)),
             Timeout = TimeSpan.FromSeconds(30),
         };
         http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("RallaTia", "1.0"));

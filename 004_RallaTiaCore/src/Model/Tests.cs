@@ -100,7 +100,7 @@ public sealed class StressResult
     public double DurationSeconds { get; set; }
     public double? Score { get; set; }
     public string? ScoreUnit { get; set; }
-    public int Errors { get; set; }
+    public long Errors { get; set; }
     public long? TestedBytes { get; set; }
     public string? Screen { get; set; }
     public string? Resolution { get; set; }
