@@ -101,7 +101,7 @@ public static class SafeFixes
     }
 
     /// <summary>Annule les corrections réversibles (valeurs d'origine restaurées).</summary>
-    public static async Task UndoAsync(ChangeRecord rec, CancellationToken ct)
+    public static async Task UndoAsync(ChangeRecord rec, CancellationToken ct = default)
     {
         // Undo runs at most once per record, and never for cleanup or the print queue.
         if (!rec.Reversible || rec.Undone) return;
@@ -204,9 +204,9 @@ public static class SafeFixes
             case var _ when s.Location.StartsWith("Démarrage (tous)"):
                 hive = RegistryHive.LocalMachine;
                 sub = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder";
-                // All-users startup items are keyed by the file name from Command, with quotes
-                // stripped. Name is used when Command is null.
-                value = Path.GetFileName(s.Command?.Trim('"') ?? s.Name);
+                // All-users startup items are keyed like the collector reads them: the shortcut's
+                // file name, Name plus ".lnk".
+                value = s.Name + ".lnk";
                 break;
             // Any other location is treated as the per-user startup folder, keyed by Name plus
             // ".lnk".

@@ -224,7 +224,7 @@ public static class Quarantine
     }
 
     /// <summary>Désinstallations archivées (les plus récentes d'abord).</summary>
-    public static IEnumerable<(string folder, QuarantineManifest manifest)> List()
+    public static IEnumerable<(string Folder, QuarantineManifest Manifest)> List()
     {
         foreach (var dir in Directory.GetDirectories(AppPaths.Quarantine).OrderByDescending(d => d))
         {
@@ -238,7 +238,7 @@ public static class Quarantine
     }
 
     /// <summary>Remet en place les éléments déplacés (fichiers, registre, services, tâches).</summary>
-    public static async Task<List<string>> RestoreAsync(string folder, CancellationToken ct)
+    public static async Task<List<string>> RestoreAsync(string folder, CancellationToken ct = default)
     {
         var errors = new List<string>();
         var manifestPath = Path.Combine(folder, ManifestName);

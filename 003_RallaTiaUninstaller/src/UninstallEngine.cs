@@ -46,7 +46,7 @@ public static class UninstallEngine
         // msiexec is exempted by file name alone.
         if (Path.GetFileName(exe).Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase)) return null;
         if (!File.Exists(exe)) return exe;
-        return Authenticode.CheckFresh(exe).State == SignatureState.Valid ? null : exe;
+        return Authenticode.CheckFresh(exe).State == SignatureState.Trusted ? null : exe;
     }
 
     /// <summary>Lance le désinstalleur du programme et attend la fin.</summary>

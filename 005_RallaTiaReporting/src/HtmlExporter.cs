@@ -12,11 +12,11 @@ public static class HtmlExporter
     public static string Export(DiagReport report, DiagReport? previous = null)
     {
         // Break any "</" in the JSON so a string in the report cannot close this script element
-        // early. "<!--" is rewritten because it can change how the browser tokenizes script
-        // content.
+        // early. "<!--" is rewritten, as a JSON escape of "<", because it can change how the browser
+        // tokenizes script content.
         var data = Json.Serialize(new { report, previous })
             .Replace("</", "<\\/", StringComparison.Ordinal)
-            .Replace("<!--", "<\\!--", StringComparison.Ordinal);
+            .Replace("<!--", "\\u003C!--", StringComparison.Ordinal);
         // If the logo asset is missing, the data URI is left with an empty payload rather than
         // throwing.
         var logo = "data:image/svg+xml;base64," + Convert.ToBase64String(WebAssets.Get("logo.svg") ?? []);
