@@ -27,8 +27,9 @@ public sealed class StepItem : INotifyPropertyChanged
             else if (value == "done" && Started is { } s)
                 Detail = ScanService.FormatDuration(DateTime.Now - s);
             _state = value;
-            // Glyph, Brush and Weight derive from State, so each is announced only after _state
-            // changes.
+            // State, and Glyph, Brush and Weight that derive from it, are announced only after
+            // _state changes.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(State)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Glyph)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Brush)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Weight)));

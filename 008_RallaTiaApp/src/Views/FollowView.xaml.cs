@@ -9,6 +9,7 @@ using RallaTia.App.Services;
 using RallaTia.Collectors.Sensors;
 using RallaTia.Core.I18n;
 using RallaTia.Core.Model;
+using RallaTia.Core.Modules;
 using RallaTia.Reporting;
 using RallaTia.Stress;
 using UserControl = System.Windows.Controls.UserControl;
@@ -84,7 +85,7 @@ public partial class FollowView : UserControl, INavigable
         try
         {
             list.AddRange(FollowSession.Candidates()
-                .Select(c => new Choice(c.exe, $"{c.title}  ({c.exe})")));
+                .Select(c => new Choice(c.Exe, $"{c.Title}  ({c.Exe})")));
         }
         catch (Exception ex)
         {
@@ -312,8 +313,8 @@ public partial class FollowView : UserControl, INavigable
             StatusText.Text = Loc.T("follow.reporting");
             try
             {
-                var progress = new Progress<ModuleProgress>(p =>
-                    StatusText.Text = Loc.T("follow.reporting") + "  " + Loc.T("module." + p.ModuleId));
+                var progress = new Progress<ScanProgress>(p =>
+                    StatusText.Text = Loc.T("follow.reporting") + "  " + Loc.T("module." + p.Module));
 
                 var modules = new[] { "hardware", "os", "drivers", "thermal", "gaming" };
                 var (report, folder) = await ScanService.RunAsync(

@@ -162,23 +162,23 @@ public partial class ScanView : UserControl, INavigable
         };
         timer.Start();
 
-        var progress = new Progress<ModuleProgress>(p =>
+        var progress = new Progress<ScanProgress>(p =>
         {
-            Bar.Value = p.Overall;
+            Bar.Value = p.Fraction;
             // Overall is a fraction from 0 to 1, matching the bar's Maximum; 0.42 shows as about
             // 42%.
-            PercentText.Text = $"{p.Overall:P0}";
-            int idx = steps.FindIndex(x => x.Id == p.ModuleId);
+            PercentText.Text = $"{p.Fraction:P0}";
+            int idx = steps.FindIndex(x => x.Id == p.Module);
             for (int i = 0; i < steps.Count; i++)
             {
                 // "done" marks every step finished. Otherwise steps before the current one become
                 // done and it becomes running, e.g. the third of four gives done, done, running,
                 // unchanged. An id not in steps (idx -1) changes no state.
-                if (p.ModuleId == "done" || (idx >= 0 && i < idx)) steps[i].State = "done";
+                if (p.Module == "done" || (idx >= 0 && i < idx)) steps[i].State = "done";
                 else if (i == idx) steps[i].State = "running";
             }
-            if (p.ModuleId != "done")
-                StepText.Text = idx >= 0 ? Loc.T("scan.step", idx + 1, steps.Count, Loc.T("module." + p.ModuleId)) : Loc.T("module." + p.ModuleId);
+            if (p.Module != "done")
+                StepText.Text = idx >= 0 ? Loc.T("scan.step", idx + 1, steps.Count, Loc.T("module." + p.Module)) : Loc.T("module." + p.Module);
             MessageText.Text = p.Message;
         });
 
@@ -218,7 +218,7 @@ public partial class ScanView : UserControl, INavigable
             int n = 0;
             // The primary screen sorts first, so the default selection and number 1 are the
             // primary.
-            foreach (var (gdi, info) in RallaTia.Collectors.Native.Displays.Enumerate().OrderByDescending(x => x.Info.Primary))
+            foreach (var (gdi, info) in RallaTia.Collectors.Native.Displays.Enumerate().OrderByDescending(x => x.@out.Primary))
             {
                 n++;
                 var name = string.Join(" ", new[] { info.Manufacturer, info.Model }.Where(x => !string.IsNullOrWhiteSpace(x)));
