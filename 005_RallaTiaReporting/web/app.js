@@ -23,6 +23,7 @@
   }
   function t(key) { var d = window.I18N[state.lang] || window.I18N.fr; return key.split(".").reduce(function (o, k) { return o && o[k]; }, d) || key; }
   function loc(text) { return !text ? "" : (text[state.lang] || text.fr || Object.keys(text).map(function (k) { return text[k]; })[0] || ""); }
+  function label(key, value) { return t(key) + (state.lang === "fr" ? " : " : ": ") + value; }
   function post(msg) { if (webview) webview.postMessage(msg); }
   function bytes(n) {
     if (n == null) return "?";
@@ -67,7 +68,7 @@
     var prev = state.previous && state.previous.score;
     return el("section", { cls: "card score" },
       el("div", null, el("div", { cls: "meta", text: t("score") }), el("div", { cls: "global", text: s.global + "/100" }),
-        prev ? el("div", { cls: "prev", text: t("previous") + " : " + prev.global + "/100" }) : null),
+        prev ? el("div", { cls: "prev", text: label("previous", prev.global + "/100") }) : null),
       cats,
       state.report.reinstall && state.report.reinstall.recommended ? el("p", { cls: "card advice", text: t("reinstall") }) : null);
   }
@@ -90,11 +91,11 @@
     return el("article", { cls: "card finding " + f.severity },
       el("h3", null, el("span", { cls: "sev", text: t("severity." + f.severity) }), loc(f.title)),
       el("p", { text: loc(f.simple) }),
-      loc(f.action) ? el("p", null, el("b", { text: t("action") + " : " }), loc(f.action)) : null,
+      loc(f.action) ? el("p", null, el("b", { text: label("action", "") }), loc(f.action)) : null,
       el("div", { cls: "tech" },
-        tech.measured ? el("div", { text: t("measured") + " : " + tech.measured }) : null,
-        tech.threshold ? el("div", { text: t("threshold") + " : " + tech.threshold }) : null,
-        tech.source ? el("div", { text: t("source") + " : " + tech.source }) : null, ev),
+        tech.measured ? el("div", { text: label("measured", tech.measured) }) : null,
+        tech.threshold ? el("div", { text: label("threshold", tech.threshold) }) : null,
+        tech.source ? el("div", { text: label("source", tech.source) }) : null, ev),
       actions);
   }
 
@@ -121,7 +122,7 @@
 
   function sections() {
     var r = state.report, out = el("section", null, el("h2", { text: t("sections") }));
-    if (r.os) out.appendChild(table(t("sec.os"), [["", r.os.caption + " " + (r.os.displayVersion || "") + " (" + r.os.build + ")"]]) || el("span"));
+    if (r.os) out.appendChild(table(t("sec.os"), [["", [r.os.caption, r.os.displayVersion, r.os.build ? "(" + r.os.build + ")" : null].filter(Boolean).join(" ")]]) || el("span"));
     if (r.hardware) {
       var h = r.hardware;
       out.appendChild(table(t("sec.cpu"), [["", h.cpu.name], ["", h.cpu.cores ? h.cpu.cores + " / " + h.cpu.threads : null]]) || el("span"));
