@@ -52,7 +52,7 @@ public static partial class CommandLine
             Environment.GetEnvironmentVariable("PUBLIC"),
             Path.GetTempPath(),
         };
-        return roots.Any(r => !string.IsNullOrEmpty(r) && exe.StartsWith(r.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)
-                              && exe.Length > r.TrimEnd('\\', '/').Length && exe[r.TrimEnd('\\', '/').Length] is '\\' or '/');
+        return roots.Select(r => r?.TrimEnd('\\', '/')).Any(r => !string.IsNullOrEmpty(r) && exe.Length > r.Length
+            && exe.StartsWith(r, StringComparison.OrdinalIgnoreCase) && exe[r.Length] is '\\' or '/');
     }
 }
