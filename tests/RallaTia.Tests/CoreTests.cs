@@ -23,6 +23,7 @@ public class CoreTests
                       new BsodEntry { StopCode = "0x0000001A", TimeUtc = DateTime.UtcNow.AddDays(-1) } },
         },
         Gaming = new GamingInfo { GameMode = false },
+        Os = new OsInfo { Build = 17763, Edition = "Professional" },
     };
 
     [Fact]
@@ -42,6 +43,12 @@ public class CoreTests
         var bsod = report.Findings.Single(f => f.Id == "stab.bsod");
         Assert.Equal(Severity.Critical, bsod.Severity);
         Assert.Contains("2", bsod.Title.Get("en"));
+        // The embedded pack names the stop code and explains it instead of the fallback.
+        Assert.Contains("MEMORY_MANAGEMENT", bsod.Title.Get("en"));
+        Assert.Contains("memory", bsod.Simple.Get("en"));
+        Assert.DoesNotContain("Uncommon", bsod.Simple.Get("en"));
+        // Windows 10 1809 Pro left support in 2020.
+        Assert.Contains("10/11/2020", report.Findings.Single(f => f.Id == "os.unsupported").Simple.Get("fr"));
         Assert.Equal("fix.gamemode", report.Findings.Single(f => f.Id == "perf.gamemode.off").FixId);
         // Sorted critical first, score capped by the criticals, rules version stamped.
         Assert.Equal(Severity.Critical, report.Findings[0].Severity);
