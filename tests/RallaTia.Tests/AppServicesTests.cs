@@ -75,7 +75,10 @@ public class AppServicesTests
     {
         var report = new DiagReport
         {
-            Meta = { MachineName = "BUREAU-ALICE", UserName = "alice" },
+            // Names that are also property names and enum values of the report.
+            Meta = { MachineName = "Gaming", UserName = "alice" },
+            Security = new SecurityInfo { LocalAdmins = { @"GAMING\Info" } },
+            Gaming = new GamingInfo { GameMode = true },
             Os = new OsInfo { RegisteredOwner = "Alice Martin" },
             Hardware = new HardwareInfo { System = { SerialNumber = "SN-998877" } },
             Storage = new StorageInfo { Disks = { new DiskInfo { SerialNumber = "DISK-4455" } } },
@@ -87,16 +90,18 @@ public class AppServicesTests
         Assert.Null(names.Os!.RegisteredOwner);
         Assert.Equal(@"C:\Users\***\AppData\tool.exe", names.Findings[0].Tech.Evidence[0]);
         Assert.Equal("SN-998877", names.Hardware!.System.SerialNumber);
+        Assert.True(names.Gaming!.GameMode);
+        Assert.Equal(Severity.Info, names.Findings[0].Severity);
 
         var all = ShareService.Mask(report, new Preferences { MaskNames = false, MaskSerials = true, MaskNetwork = true });
-        Assert.Equal("BUREAU-ALICE", all.Meta.MachineName);
+        Assert.Equal("Gaming", all.Meta.MachineName);
         Assert.Null(all.Hardware!.System.SerialNumber);
         Assert.Null(all.Storage!.Disks[0].SerialNumber);
         Assert.Equal("*** seen", all.Findings[0].Tech.Evidence[1]);
         Assert.Null(all.Network!.Adapters[0].MacAddress);
         Assert.Empty(all.Network.Adapters[0].IPv4);
 
-        Assert.Equal("BUREAU-ALICE", report.Meta.MachineName);
+        Assert.Equal("Gaming", report.Meta.MachineName);
         Assert.Equal("SN-998877", report.Hardware.System.SerialNumber);
         Assert.Equal("00-11-22-33-44-55", report.Network.Adapters[0].MacAddress);
         Assert.Equal("ABCD EFGH IJ", ShareService.Display("ABCDEFGHIJ"));

@@ -1,6 +1,7 @@
 using RallaTia.ActiveTests;
 using RallaTia.Collectors.Sensors;
 using RallaTia.Core.Analysis;
+using RallaTia.Core.Config;
 using RallaTia.Core.I18n;
 using RallaTia.Core.Model;
 using RallaTia.Core.Modules;
@@ -78,11 +79,18 @@ public static class ScanService
         progress?.Report(new ScanProgress("analysis", "", modules.Count / (double)(modules.Count + 1)));
         report.Meta.DurationSeconds = Math.Round((DateTime.UtcNow - started).TotalSeconds, 1);
         await Task.Run(() => AnalysisEngine.Run(report, RulesProvider.Current), ct);
+        // the cards' pictures, for the page and the export; offline ends quietly
+        if (BuildConfig.OnlineEnabled)
+            try { using var api = new ApiClient(); await api.FetchHardwareImagesAsync(report, ct); }
+            catch (Exception ex) when (!ct.IsCancellationRequested) { LogImages(ex); }
         beforePublish?.Invoke(report);
         var folder = await Task.Run(() => ReportStore.Save(report), CancellationToken.None);
         progress?.Report(new ScanProgress("done", "", 1));
         return (report, folder);
     }
+
+    /// <summary>apart from RunAsync, so App, a WPF type, loads only when there is something to log</summary>
+    private static void LogImages(Exception ex) => App.Log("hardware images: " + ex.Message);
 
     /// <summary>asks on the UI thread; without a running app nobody can answer, which is a no</summary>
     private static async Task<bool> Ask(string title, string question)

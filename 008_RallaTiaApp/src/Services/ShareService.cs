@@ -1,5 +1,5 @@
-using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using RallaTia.Core;
 using RallaTia.Core.Config;
@@ -32,7 +32,7 @@ public static class ShareService
     /// <summary>
     /// a copy of the report without what the preferences mask: names, serial numbers, network
     /// identifiers; each masked value, longest first, is also replaced wherever else it appears
-    /// (paths, evidence)
+    /// in the report's text (paths, evidence)
     /// </summary>
     public static DiagReport Mask(DiagReport report, Preferences prefs)
     {
@@ -68,12 +68,25 @@ public static class ShareService
             }
             if (net.Wifi is { } w) { secrets.Add(w.Ssid); w.Ssid = null; }
         }
-        string json = Json.Serialize(copy);
-        foreach (var s in secrets.OfType<string>().Where(s => s.Trim().Length >= 3).Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(s => s.Length))
-        {
-            var encoded = JsonEncodedText.Encode(s, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString();
-            json = Regex.Replace(json, $@"(?<![\w.]){Regex.Escape(encoded)}(?![\w])", "***", RegexOptions.IgnoreCase);
-        }
-        return Json.Deserialize<DiagReport>(json)!;
+        var words = secrets.OfType<string>().Where(s => s.Trim().Length >= 3).Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(s => s.Length).ToList();
+        if (words.Count == 0) return copy;
+        var rx = new Regex($@"(?<![\w.])(?:{string.Join("|", words.Select(Regex.Escape))})(?![\w])", RegexOptions.IgnoreCase);
+        // enums written as numbers: the strings left are the report's text values, and names are
+        // not values, so property names and enum values stay intact
+        var numericEnums = new JsonSerializerOptions(Json.Options);
+        numericEnums.Converters.Clear();
+        var root = JsonSerializer.SerializeToNode(copy, numericEnums);
+        MaskText(root, rx);
+        return root.Deserialize<DiagReport>(Json.Options)!;
+    }
+
+    private static void MaskText(JsonNode? node, Regex rx)
+    {
+        if (node is JsonObject o)
+            foreach (var (k, v) in o.ToList())
+                if (v is JsonValue sv && sv.TryGetValue(out string? s)) o[k] = rx.Replace(s, "***"); else MaskText(v, rx);
+        else if (node is JsonArray a)
+            for (int i = 0; i < a.Count; i++)
+                if (a[i] is JsonValue sv && sv.TryGetValue(out string? s)) a[i] = rx.Replace(s, "***"); else MaskText(a[i], rx);
     }
 }

@@ -99,11 +99,27 @@ public partial class ReportView : UserControl, INavigable
         var server = AppState.Server;
         if (server is not null)
         {
-            Web.Source = new Uri(server.BaseUrl);
+            Show(new Uri(server.BaseUrl));
         }
         else if (AppState.ReportFolder is { } folder)
         {
-            Web.Source = new Uri(Path.Combine(folder, "rapport.html"));
+            Show(new Uri(Path.Combine(folder, "rapport.html")));
+        }
+    }
+
+    /// <summary>
+    /// Setting Source to the address it already has does not navigate, so the page is reloaded
+    /// and fetches the current report again.
+    /// </summary>
+    private void Show(Uri uri)
+    {
+        if (Web.Source == uri)
+        {
+            Web.Reload();
+        }
+        else
+        {
+            Web.Source = uri;
         }
     }
 

@@ -53,7 +53,7 @@ public partial class UninstallWizard : Window
         catch (Exception ex)
         {
             App.Log("uninstall: " + ex);
-            StatusText.Text = Loc.T("scan.error", ex.Message);
+            StatusText.Text = Loc.T("wizard.error", ex.Message);
         }
     }
 
@@ -82,7 +82,7 @@ public partial class UninstallWizard : Window
         catch (Exception ex)
         {
             App.Log("quarantine: " + ex);
-            StatusText.Text = Loc.T("scan.error", ex.Message);
+            StatusText.Text = Loc.T("wizard.error", ex.Message);
             RemoveButton.IsEnabled = true;
         }
     }
