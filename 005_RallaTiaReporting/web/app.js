@@ -135,8 +135,37 @@
     }
     if (r.network) out.appendChild(table(t("sec.adapters"), r.network.adapters.map(function (a) { return [a.name, (a.status || "") + " " + (a.iPv4 || a.ipv4 || []).join(", ")]; })) || el("span"));
     if (r.security) out.appendChild(table(t("sec.antivirus"), r.security.antivirus.map(function (a) { return [a.name, a.enabled ? "✔" : "✘"]; })) || el("span"));
+    if (r.stress) {
+      out.appendChild(table(t("sec.stress"), r.stress.phases.map(function (p) {
+        return [p.name || p.id, join([outcome(p.outcome), p.score != null ? p.score + " " + (p.scoreUnit || "") : null, kv("duration", Math.round(p.durationSeconds), "s"),
+          kv("errors", p.errors), kv("cpuTemp", p.maxTempC, "°C"), kv("gpuTemp", p.maxGpuTempC, "°C"), kv("avg", p.avgFps, "FPS"), kv("min", p.minFps, "FPS")])];
+      })) || el("span"));
+      out.appendChild(table(t("sec.games"), r.stress.games.map(function (g) {
+        return [g.name, join([outcome(g.outcome), kv("avg", g.avgFps, "FPS"), kv("min", g.minFps, "FPS"), kv("max", g.maxFps, "FPS")])];
+      })) || el("span"));
+    }
+    if (r.tests) out.appendChild(table(t("sec.tests"), testRows(r.tests)) || el("span"));
     if (r.errors && r.errors.length) out.appendChild(table(t("sec.errors"), r.errors.map(function (e) { return [e.module, e.message]; })) || el("span"));
     return out;
+  }
+
+  function join(parts) { return parts.filter(function (p) { return p != null && p !== ""; }).join(" · "); }
+  function kv(key, value, unit) { return value == null ? null : label(key, value + (unit ? " " + unit : "")); }
+  function outcome(o) { return (t("outcome")[o]) || o; }
+
+  function testRows(x) {
+    var n = x.network || {}, rows = [];
+    (n.pings || []).forEach(function (p) { rows.push([p.label || p.target, join([kv("avg", p.avgMs, "ms"), kv("loss", p.lossPercent, "%")])]); });
+    (n.dns || []).forEach(function (d) { rows.push(["DNS " + d.host, join([outcome(d.ok ? "ok" : "failed"), d.ms != null ? d.ms + " ms" : null, d.error])]); });
+    if (n.speed) rows.push([t("speed"), join([kv("download", n.speed.downloadMbps, "Mbit/s"), kv("upload", n.speed.uploadMbps, "Mbit/s"), kv("latency", n.speed.latencyMs, "ms"), n.speed.error])]);
+    (x.diskSpeed || []).forEach(function (d) {
+      rows.push([join([d.volume, d.diskModel]), join([kv("read", d.seqReadMBps, t("mbs")), kv("write", d.seqWriteMBps, t("mbs")),
+        kv("read4k", d.randReadIops, "IOPS"), kv("write4k", d.randWriteIops, "IOPS"), d.error])]);
+    });
+    ["sfc", "dism", "chkdsk"].forEach(function (k) { if (x[k]) rows.push([k === "dism" ? "DISM" : k, outcome(x[k].outcome)]); });
+    var w = x.winSat;
+    if (w) rows.push(["WinSAT", join([kv("winsat.cpu", w.cpu), kv("winsat.memory", w.memory), kv("winsat.graphics", w.graphics), kv("winsat.gaming", w.gaming), kv("winsat.disk", w.disk)])]);
+    return rows;
   }
 
   function history() {
@@ -165,6 +194,7 @@
     state.report.findings.forEach(function (f) { app.appendChild(finding(f)); });
     app.appendChild(cards() || el("span"));
     app.appendChild(sections());
+    if (!embedded) app.appendChild(history());
   }
 
   if (webview) webview.addEventListener("message", function (e) {
