@@ -82,11 +82,8 @@ public static class ShareService
 
     private static void MaskText(JsonNode? node, Regex rx)
     {
-        if (node is JsonObject o)
-            foreach (var (k, v) in o.ToList())
-                if (v is JsonValue sv && sv.TryGetValue(out string? s)) o[k] = rx.Replace(s, "***"); else MaskText(v, rx);
-        else if (node is JsonArray a)
-            for (int i = 0; i < a.Count; i++)
-                if (a[i] is JsonValue sv && sv.TryGetValue(out string? s)) a[i] = rx.Replace(s, "***"); else MaskText(a[i], rx);
+        var children = node switch { JsonObject o => o.Select(p => p.Value), JsonArray a => a, _ => [] };
+        foreach (var child in children.ToList())
+            if (child is JsonValue v && v.TryGetValue(out string? s)) v.ReplaceWith(rx.Replace(s, "***")); else MaskText(child, rx);
     }
 }
