@@ -389,9 +389,9 @@ public static class LeftoverScanner
         // Les indications entre parenthèses ou crochets, les versions et les architectures
         // ne font pas partie du nom d'installation.
         var name = Regex.Replace(productName, @"\(.*?\)|\[.*?\]", " ");
-        // Removes versions such as 5.6.1, v2 or "version 3" and architecture tags. Digits inside a
-        // word, such as Pack5, stay.
-        name = Regex.Replace(name, @"\b(v(ersion)?\s*)?\d+([.,]\d+)*\b|\b(x64|x86|64-?bit|32-?bit|amd64)\b",
+        // Removes architecture tags, then versions such as 5.6.1, v2 or "version 3"; the tags come
+        // first so that 64-bit goes whole. Digits inside a word, such as Pack5, stay.
+        name = Regex.Replace(name, @"\b(x64|x86|64-?bit|32-?bit|amd64)\b|\b(v(ersion)?\s*)?\d+([.,]\d+)*\b",
                              " ", RegexOptions.IgnoreCase);
         name = Regex.Replace(name, @"\s+", " ").Trim(' ', '-', '_', '.');
 

@@ -43,8 +43,9 @@ public static class UninstallEngine
         // null means the uninstaller may run. A command with no extractable executable is returned
         // whole and treated as unsigned.
         if (string.IsNullOrEmpty(exe)) return command;
-        // msiexec is exempted by file name alone.
-        if (Path.GetFileName(exe).Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase)) return null;
+        // msiexec is exempted only as the system's own copy: a bare name or one in a system folder.
+        if (new[] { "", Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.SystemX86) }
+                .Any(d => exe.Equals(Path.Combine(d, "msiexec.exe"), StringComparison.OrdinalIgnoreCase))) return null;
         if (!File.Exists(exe)) return exe;
         return Authenticode.CheckFresh(exe).State == SignatureState.Trusted ? null : exe;
     }

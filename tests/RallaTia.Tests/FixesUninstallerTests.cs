@@ -43,12 +43,15 @@ public class FixesUninstallerTests
         Assert.Null(UninstallEngine.UninstallCommand(new InstalledProgram { RegistryKey = "None" }));
         Assert.Null(UninstallEngine.UnsignedUninstaller("msiexec.exe /x {1}"));
         Assert.Equal("/nowhere/unins.exe", UninstallEngine.UnsignedUninstaller("/nowhere/unins.exe /S"));
+        // Only the system's own msiexec is exempt, not a copy of that name elsewhere.
+        Assert.Equal("/nowhere/msiexec.exe", UninstallEngine.UnsignedUninstaller("/nowhere/msiexec.exe /x {1}"));
     }
 
     [Fact]
     public void Leftover_names_and_publishers_are_cleaned()
     {
         Assert.Equal(["DMD-Pack5 Real Time Logging", "DMD-Pack5 Real", "DMD-Pack5"], LeftoverScanner.Names("DMD-Pack5 Real Time Logging 5.6.1 (x64)"));
+        Assert.Equal(["Nordwind Disk Tool", "Nordwind Disk", "Nordwind"], LeftoverScanner.Names("Nordwind Disk Tool 64-bit"));
         Assert.Equal("Nordwind", LeftoverScanner.CleanPublisher("Nordwind Software GmbH"));
         Assert.Null(LeftoverScanner.CleanPublisher("ABC Inc."));
         Assert.Null(LeftoverScanner.CleanPublisher(null));
