@@ -327,15 +327,15 @@ public static class SafeFixes
 
     private static int SHQueryRecycleBin(string? root, out long size)
     {
-        // cbSize must hold the marshalled size. With Pack = 4 this is 4 + 8 + 8 = 20 bytes, with
-        // no padding after cbSize.
+        // cbSize must hold the marshalled size. In a 64-bit process this is 24 bytes: 4, then 4 of
+        // padding before the two 8-byte fields.
         var info = new SHQUERYRBINFO { cbSize = Marshal.SizeOf<SHQUERYRBINFO>() };
         var r = SHQueryRecycleBinNative(root, ref info);
         size = info.i64Size;
         return r;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct SHQUERYRBINFO
     {
         public int cbSize;

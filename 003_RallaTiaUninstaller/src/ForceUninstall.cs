@@ -187,9 +187,12 @@ public static class Quarantine
         {
             // AttributesToSkip None also includes hidden and system files, which the default
             // options skip. ToList fixes the list before deleting.
+            // A file the copy could not take is left in place and reported, never deleted without
+            // its backup.
             foreach (var file in Directory.EnumerateFiles(source, "*", new EnumerationOptions
                      { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None }).ToList())
-                if (!TryDelete(file)) { pending = true; MoveFileEx(file, null, MOVEFILE_DELAY_UNTIL_REBOOT); }
+                if (!File.Exists(Path.Combine(target, Path.GetRelativePath(source, file)))) error = "copie impossible : " + file;
+                else if (!TryDelete(file)) { pending = true; MoveFileEx(file, null, MOVEFILE_DELAY_UNTIL_REBOOT); }
             // The longest paths come first, so children go before their parents, e.g. "C:\A\B\C"
             // before "C:\A\B". The root is deleted last. A directory that is still not empty is
             // scheduled for deletion at reboot.

@@ -144,7 +144,7 @@ public partial class FollowView : UserControl, INavigable
             App.Log($"follow start: {ex}");
             // Releases whatever of the hub and session was already created.
             await CleanupAsync();
-            StatusText.Text = "";
+            ResetUi("");
             Dialogs.Error(Loc.T("follow.startFailed", ex.Message));
             return;
         }
