@@ -95,7 +95,8 @@ public static class SafeFixes
             default:
                 throw new ArgumentException("Correction inconnue : " + fixId);
         }
-        // This is reached only when every step succeeded. If a step throws, nothing is journaled.
+        // Each registry write has journaled the record already, so a step that throws leaves the
+        // earlier writes undoable. This records the finished fix.
         Journal(rec);
         return rec;
     }
@@ -122,8 +123,8 @@ public static class SafeFixes
         }
         if (!string.IsNullOrEmpty(rec.PreviousPowerPlan) && Guid.TryParse(rec.PreviousPowerPlan, out var plan))
             await ProcessRunner.RunAsync(ProcessRunner.Sys("powercfg.exe"), "/setactive " + plan.ToString("D"), TimeSpan.FromSeconds(15), ct);
-        // The registry writes alone do not change the running session, so fixed thresholds 6 and
-        // 10 with speed 1 are pushed live.
+        // The registry writes alone do not change the running session, so the restored thresholds
+        // and speed are pushed live.
         if (rec.FixId == "fix.mouseaccel") ApplyMouse(true);
         rec.Undone = true;
         Journal(rec);
@@ -173,6 +174,7 @@ public static class SafeFixes
         Backup(rec, hive, sub, value);
         using var k = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64).CreateSubKey(sub, true)!;
         k.SetValue(value, data, RegistryValueKind.DWord);
+        Journal(rec);
     }
 
     private static void SetString(ChangeRecord rec, RegistryHive hive, string sub, string value, string data)
@@ -180,6 +182,7 @@ public static class SafeFixes
         Backup(rec, hive, sub, value);
         using var k = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64).CreateSubKey(sub, true)!;
         k.SetValue(value, data, RegistryValueKind.String);
+        Journal(rec);
     }
 
     private static (RegistryHive, string) Split(string full)
@@ -221,6 +224,7 @@ public static class SafeFixes
         BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(data, 4);
         using var k = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64).CreateSubKey(sub, true)!;
         k.SetValue(value, data, RegistryValueKind.Binary);
+        Journal(rec);
     }
 
     private static async Task<long> Cleanup(CancellationToken ct)
@@ -312,11 +316,16 @@ public static class SafeFixes
 
     private static void ApplyMouse(bool accel)
     {
-        int[] p = accel ? [6, 10, 1] : [0, 0, 0];
+        // Turning it back on pushes the values that undo restored, with Windows' defaults for a
+        // missing one.
+        int[] p = accel ? [Mouse("MouseThreshold1", 6), Mouse("MouseThreshold2", 10), Mouse("MouseSpeed", 1)] : [0, 0, 0];
         // 0x3 both updates the user profile and broadcasts the change. The array order is
         // threshold1, threshold2, speed.
         SystemParametersInfo(0x0004, 0, p, 0x3); // SPI_SETMOUSE
     }
+
+    private static int Mouse(string value, int fallback)
+        => int.TryParse(Reg.Str(RegistryHive.CurrentUser, @"Control Panel\Mouse", value), out var v) ? v : fallback;
 
     // --- Corbeille ---
     [DllImport("shell32.dll", EntryPoint = "SHQueryRecycleBinW", CharSet = CharSet.Unicode)]

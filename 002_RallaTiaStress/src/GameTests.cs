@@ -257,12 +257,17 @@ public static class SteamLibrary
                     continue;
                 }
 
-                foreach (string acf in Directory.EnumerateFiles(apps, "appmanifest_*.acf"))
+                // The default options skip a library that cannot be read instead of throwing.
+                foreach (string acf in Directory.EnumerateFiles(apps, "appmanifest_*.acf", new EnumerationOptions()))
                 {
                     Match m = Regex.Match(Path.GetFileName(acf), @"appmanifest_(\d+)\.acf");
                     if (m.Success && int.TryParse(m.Groups[1].Value, out int id))
                     {
-                        string? installdir = Regex.Match(File.ReadAllText(acf), "\"installdir\"\\s+\"([^\"]+)\"").Groups[1].Value;
+                        // A manifest that cannot be read now, e.g. while Steam writes it, is skipped
+                        // alone.
+                        string? installdir;
+                        try { installdir = Regex.Match(File.ReadAllText(acf), "\"installdir\"\\s+\"([^\"]+)\"").Groups[1].Value; }
+                        catch (IOException) { continue; }
                         // If an app id appears in several libraries, the last library scanned
                         // wins.
                         installed[id] = Path.Combine(apps, "common", installdir);

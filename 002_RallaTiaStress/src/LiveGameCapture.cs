@@ -61,6 +61,8 @@ public static class LiveGameCapture
                     ? $"Waiting for a game… start it now ({(int)(GameTestsModule.LiveWait - wait.Elapsed).TotalSeconds} s left)"
                     : $"En attente d'un jeu… lancez-le maintenant (encore {(int)(GameTestsModule.LiveWait - wait.Elapsed).TotalSeconds} s)", 0.05);
                 string csv = Path.Combine(work, "detect.csv");
+                // A file left by an earlier pass or run must not stand in for this one.
+                File.Delete(csv);
                 await RunPresentMon(exe, "--timed 5 --terminate_after_timed --no_console_stats --stop_existing_session " +
                     "--session_name RallaTia_detect --output_file \"" + csv + "\"", TimeSpan.FromSeconds(30), ct);
                 // The rate is the row count over the 5-second window, so 150 rows for one app
@@ -82,6 +84,7 @@ public static class LiveGameCapture
 
             // 2 — record that game for the real benchmark duration.
             string rec = Path.Combine(work, "record.csv");
+            File.Delete(rec);
             // Fractional seconds are dropped, so 90.7 s records for 90 s.
             int seconds = (int)GameTestsModule.LiveDuration.TotalSeconds;
             // The extra 60 s lets PresentMon start its session and flush the file before the

@@ -101,9 +101,13 @@ public sealed class StressGuard : IDisposable
     {
         // Detail is written before reason so that anyone who sees a non-null reason also sees its
         // detail.
-        if (_reason != null) return;
-        _detail = detail;
-        _reason = reason;
+        // The lock makes the first cause win whole, even when two threads abort at once.
+        lock (_stop)
+        {
+            if (_reason != null) return;
+            _detail = detail;
+            _reason = reason;
+        }
         try { _phase.Cancel(); } catch { }
     }
 

@@ -404,7 +404,7 @@ public sealed class OsCollector : CollectorBase
             }
             foreach (string h in rule.KmsHosts.Where(h =>
                 string.Equals(os.Activation.KmsHost, h, StringComparison.OrdinalIgnoreCase)
-                || (os.Activation.KmsHost?.StartsWith(h + ":") ?? false)))
+                || (os.Activation.KmsHost?.StartsWith(h + ":", StringComparison.OrdinalIgnoreCase) ?? false)))
             {
                 output.Add(new Evidence(rule.Name, "Serveur KMS : " + h));
             }

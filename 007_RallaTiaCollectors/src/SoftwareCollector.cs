@@ -491,8 +491,10 @@ public sealed class SoftwareCollector : CollectorBase
                 return;
             foreach (var idDir in Directory.EnumerateDirectories(ext))
             {
-                // The folder that sorts last by name is taken as the installed version.
-                var version = Directory.EnumerateDirectories(idDir).OrderByDescending(v => v).FirstOrDefault();
+                // The folder with the highest version is taken as the installed one. Each number of
+                // "1.2.3_0" is padded, so that 10.0 sorts above 9.0.
+                var version = Directory.EnumerateDirectories(idDir)
+                    .OrderByDescending(v => string.Concat(Path.GetFileName(v).Split('.', '_').Select(n => n.PadLeft(10, '0'))), StringComparer.Ordinal).FirstOrDefault();
                 var manifest = version == null ? null : Path.Combine(version, "manifest.json");
                 if (manifest == null || !File.Exists(manifest))
                     continue;

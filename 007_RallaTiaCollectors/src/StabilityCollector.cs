@@ -34,7 +34,7 @@ public sealed class StabilityCollector : CollectorBase
         {
             foreach (var ev in Read("System", $"*[System[Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41 and TimeCreated[timediff(@SystemTime) <= {ms}]]]", 200))
                 using (ev) if (ev.TimeCreated is { } tc) st.KernelPower41.Add(tc.ToUniversalTime());
-            st.UnexpectedShutdowns = Read("System", $"*[System[Provider[@Name='EventLog'] and EventID=6008 and TimeCreated[timediff(@SystemTime) <= {ms}]]]", 200).Count();
+            st.UnexpectedShutdowns = Read("System", $"*[System[Provider[@Name='EventLog'] and EventID=6008 and TimeCreated[timediff(@SystemTime) <= {ms}]]]", 200).Count(e => { e.Dispose(); return true; });
         });
         ctx.Status(Id, "Erreurs matérielles (WHEA)", 0.40);
         ctx.Safe(Id, () => st.Whea = Summaries("System", $"*[System[Provider[@Name='Microsoft-Windows-WHEA-Logger'] and (Level=1 or Level=2 or Level=3) and TimeCreated[timediff(@SystemTime) <= {ms}]]]"));
@@ -46,7 +46,7 @@ public sealed class StabilityCollector : CollectorBase
         // amdkmdag : erreurs critiques/erreurs du pilote AMD.
         ctx.Safe(Id, () => st.GpuTdr = Summaries("System", $"*[System[((Provider[@Name='Display'] and EventID=4101) or (Provider[@Name='nvlddmkm'] and (EventID=13 or EventID=14 or EventID=153)) or (Provider[@Name='amdkmdag'] and Level<=2)) and TimeCreated[timediff(@SystemTime) <= {ms}]]]"));
         ctx.Status(Id, "Bridage du processeur", 0.70);
-        ctx.Safe(Id, () => st.ThrottlingEvents = Read("System", $"*[System[Provider[@Name='Microsoft-Windows-Kernel-Processor-Power'] and EventID=37 and TimeCreated[timediff(@SystemTime) <= {ms}]]]", 1000).Count());
+        ctx.Safe(Id, () => st.ThrottlingEvents = Read("System", $"*[System[Provider[@Name='Microsoft-Windows-Kernel-Processor-Power'] and EventID=37 and TimeCreated[timediff(@SystemTime) <= {ms}]]]", 1000).Count(e => { e.Dispose(); return true; }));
         ctx.Status(Id, "Plantages d'applications", 0.8);
         ctx.Safe(Id, () =>
         {

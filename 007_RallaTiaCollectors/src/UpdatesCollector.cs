@@ -89,11 +89,13 @@ public sealed class UpdatesCollector : CollectorBase
     {
         var t = Type.GetTypeFromProgID("Microsoft.Update.Session");
         if (t is null) return;
+        Exception? error = null;
         var th = new Thread(() =>
         {
+            dynamic? session = null;
             try
             {
-                dynamic? session = Activator.CreateInstance(t);
+                session = Activator.CreateInstance(t);
                 dynamic searcher = session!.CreateUpdateSearcher();
                 // Offline searches only what the agent already has cached and sends no network
                 // query.
@@ -109,9 +111,9 @@ public sealed class UpdatesCollector : CollectorBase
                         Kb = Regex.Match(title, @"KB\d{6,8}").Value is { Length: > 0 } kb ? kb : null
                     });
                 }
-                Marshal.FinalReleaseComObject(session!);
             }
-            catch { }
+            catch (Exception e) { error = e; }
+            finally { if (session is not null) Marshal.FinalReleaseComObject(session); }
         }) { IsBackground = true };
         // The COM session is created on this dedicated STA thread. IsBackground keeps a hung
         // search from holding the process open.
@@ -121,5 +123,7 @@ public sealed class UpdatesCollector : CollectorBase
         // search can keep adding to Pending after this method returns; every add therefore locks
         // Pending.
         th.Join(TimeSpan.FromSeconds(45));
+        // A failed search becomes the module's error, so it does not read as an up-to-date system.
+        if (error is not null) throw error;
     }
 }

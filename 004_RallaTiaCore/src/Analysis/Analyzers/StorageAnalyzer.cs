@@ -151,7 +151,7 @@ public sealed class StorageAnalyzer : IAnalyzer
             else if (v.FreePercent < ctx.T("dataFreeWarnPct", 5))
             {
                 ctx.Add("storage.space.datalow", instance: loc, p: shared,
-                    measured: $"{v.FreePercent:0} %", threshold: "5 %", source: "Win32_Volume");
+                    measured: $"{v.FreePercent:0} %", threshold: $"{ctx.T("dataFreeWarnPct", 5)} %", source: "Win32_Volume");
             }
 
             // Only an explicit true is reported; null is treated as not set.

@@ -115,16 +115,18 @@ public sealed class SystemAnalyzer : IAnalyzer
 
     /// <summary>
     /// Détermine la fin du support standard d'après la liste des règles : consumer pour Home/Pro,
-    /// enterprise pour Enterprise/Education, ltsc pour les éditions Enterprise se terminant par «S», iot-ltsc pour les éditions IoT se terminant par «S».
+    /// enterprise pour Enterprise/Education, ltsc pour les éditions Enterprise se terminant par «S» ou «SN», iot-ltsc pour les éditions IoT se terminant par «S» ou «SN».
     /// Build absente de la liste : comparée à la plus petite build connue. Sortie de support → os.unsupported.
     /// </summary>
     private static void ResolveSupport(AnalysisContext ctx, OsInfo os)
     {
         string ed = os.Edition ?? "";
+        // The N variants of the LTSC editions end in "SN".
+        bool ltsc = ed.EndsWith('S') || ed.EndsWith("SN", StringComparison.Ordinal);
         // The IoT test must come before the Enterprise test, so an IoT edition ending in 'S' maps
         // to iot-ltsc. A null edition maps to consumer.
-        string tag = ed.EndsWith('S') && ed.StartsWith("IoT", StringComparison.OrdinalIgnoreCase) ? "iot-ltsc"
-                   : ed.EndsWith('S') && ed.Contains("Enterprise", StringComparison.OrdinalIgnoreCase) ? "ltsc"
+        string tag = ltsc && ed.StartsWith("IoT", StringComparison.OrdinalIgnoreCase) ? "iot-ltsc"
+                   : ltsc && ed.Contains("Enterprise", StringComparison.OrdinalIgnoreCase) ? "ltsc"
                    : ed.Contains("Enterprise", StringComparison.OrdinalIgnoreCase) || ed.Contains("Education", StringComparison.OrdinalIgnoreCase) ? "enterprise" : "consumer";
 
         var ends = ctx.Rules.Lists.WindowsSupportEnd;
