@@ -244,10 +244,8 @@ public sealed class StorageCollector : CollectorBase
                         if (s.TemperatureC == null && (raw & 0xFF) is > 0 and < 100) s.TemperatureC = (int)(raw & 0xFF);
                         break;
                     case 197: s.PendingSectors = raw32; break;
-                    // 198 and 187 overlap, so whichever comes first, the larger count is kept.
-                    case 198: s.UncorrectableSectors = Math.Max(s.UncorrectableSectors ?? 0, raw32); break;
                     // 187 recoupe 198 : le max, pas la somme.
-                    case 187: s.UncorrectableSectors = Math.Max(s.UncorrectableSectors ?? 0, raw32); break;
+                    case 187 or 198: s.UncorrectableSectors = Math.Max(s.UncorrectableSectors ?? 0, raw32); break;
                     case 199: s.CrcErrors = raw32; break;
                     // Vie restante normalisée (100 = neuf) ; l'attribut 177 n'est retenu que sur un SSD.
                     case 169 or 202 or 231 or 233 when cur is > 0 and <= 100:
