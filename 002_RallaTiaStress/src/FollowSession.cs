@@ -51,7 +51,7 @@ public sealed class FollowSession : IAsyncDisposable
         _clock.Start();
         // Quotes are stripped so the name cannot close the quoted argument early.
         var filter = _process is null ? "" : $"--process_name \"{_process.Replace("\"", "")}\" ";
-        _stream = SignedLauncher.RunAsync(_exe, "Intel Corporation",
+        _stream = SignedLauncher.RunAsync(_exe, PresentMonTool.Signer,
             $"{filter}--output_stdout --no_console_stats --stop_existing_session --session_name {SessionName}",
             TimeSpan.FromHours(12), _cts.Token, onLine: OnLine);
         _ = _stream.ContinueWith(t =>
@@ -188,7 +188,7 @@ public sealed class FollowSession : IAsyncDisposable
                     // Processes that exit or deny access while being read throw and are skipped.
                     if (p.Id == self || p.MainWindowHandle == nint.Zero || string.IsNullOrWhiteSpace(p.MainWindowTitle)) continue;
                     var exe = p.ProcessName + ".exe";
-                    if (LiveGameCapture.NotGames.Contains(exe) || list.Any(x => x.Item1.Equals(exe, StringComparison.OrdinalIgnoreCase))) continue;
+                    if (LiveGameCapture.NotGames.Contains(exe) || list.Any(x => x.Exe.Equals(exe, StringComparison.OrdinalIgnoreCase))) continue;
                     list.Add((exe, p.MainWindowTitle));
                 }
                 catch { }
@@ -226,7 +226,7 @@ public sealed class FollowSession : IAsyncDisposable
         if (_exe is not null)
             try
             {
-                await SignedLauncher.RunAsync(_exe, "Intel Corporation",
+                await SignedLauncher.RunAsync(_exe, PresentMonTool.Signer,
                     $"--stop_existing_session --session_name {SessionName} --timed 1 --terminate_after_timed --no_console_stats --output_file \"{Path.Combine(Path.GetTempPath(), "dd-follow-stop.csv")}\"",
                     TimeSpan.FromSeconds(30), CancellationToken.None, null, null, true);
             }

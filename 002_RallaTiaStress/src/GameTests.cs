@@ -70,7 +70,7 @@ public sealed class GameTestsModule : IScanModule
     public async Task RunAsync(ScanContext ctx, CancellationToken ct)
     {
         DiagReport report = ctx.Report;
-        StressInfo info = report.Stress ?? (report.Stress = new StressInfo());
+        StressInfo info = report.Stress ??= new StressInfo();
         // Without a confirmation callback, nothing runs, since every test here needs the user's
         // consent.
         if (ctx.Confirm is null)

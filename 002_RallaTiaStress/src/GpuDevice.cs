@@ -24,7 +24,7 @@ public static class GpuDevice
             // Skips adapters with the software flag and any whose dedicated memory is not strictly
             // above the best so far. Since vram starts at 0, adapters reporting no dedicated
             // memory are never chosen, ties keep the first enumerated, and the result can be null.
-            if (((int)desc.Flags & 2) != 0 || (long)desc.DedicatedVideoMemory <= vram)
+            if ((desc.Flags & AdapterFlags.Software) != 0 || (long)desc.DedicatedVideoMemory <= vram)
             {
                 ada.Dispose();
                 continue;

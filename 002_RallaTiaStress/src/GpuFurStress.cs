@@ -77,7 +77,7 @@ public static class GpuFurStress
             return new Renderer(scene, (ctx) =>
             {
                 // f is the Frame the loop updates, so Time is current on each call.
-                var data = new SceneParams { Time = f.Time, Width = f.Width, Height = f.Height, Extra = GpuFurStress.Shells };
+                var data = new SceneParams { Time = f.Time, Width = f.Width, Height = f.Height, Extra = Shells };
                 ctx.UpdateSubresource(ref data, scene.Cb);
                 ctx.OMSetRenderTargets(f.BackBuffer);
                 ctx.OMSetBlendState(scene.Blend);
@@ -90,7 +90,7 @@ public static class GpuFurStress
                 ctx.PSSetShader(scene.Ps);
                 ctx.PSSetConstantBuffer(0, scene.Cb);
                 // 96 x 48 quads x 6 vertices = 27648 vertices per shell.
-                ctx.DrawInstanced(96u * 48u * 6u, GpuFurStress.Shells, 0, 0);
+                ctx.DrawInstanced(96u * 48u * 6u, Shells, 0, 0);
             });
         });
 

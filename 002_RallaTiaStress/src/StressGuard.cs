@@ -130,9 +130,8 @@ public sealed class StressGuard : IDisposable
                     CpuPowerW = s.CpuPowerW, GpuPowerW = s.GpuPowerW, FanRpm = s.FanRpm,
                     Fps = Fps?.Invoke() is { } fp ? Math.Round(fp, 1) : null,
                 };
-                StressSample snapshot;
-                lock (Timeline) { Timeline.Add(x); snapshot = x; }
-                OnSample?.Invoke(snapshot);
+                lock (Timeline) Timeline.Add(x);
+                OnSample?.Invoke(x);
                 // A null temperature compares false, so a missing sensor never aborts.
                 if (s.CpuTempC >= BuildConfig.CpuEmergencyTempC) Abort("aborted-temperature", $"CPU {s.CpuTempC:0} °C");
                 else if (s.GpuTempC >= BuildConfig.GpuEmergencyTempC) Abort("aborted-temperature", $"GPU {s.GpuTempC:0} °C");
@@ -168,7 +167,7 @@ public sealed class StressGuard : IDisposable
         var highTemps = _sensors.CpuTempApprox ? new List<double>() :
             active.Select(x => x.CpuTemp).Where(t => t != null).Select(t => t!.Value).ToList();
         // Non-GPU phases count as not hot; a GPU phase without GPU temperature is unknown.
-        bool? gpuHot = gpuPhase ? (r.MaxGpuTempC is { } g ? g >= 83d : (bool?)null) : false;
+        bool? gpuHot = gpuPhase ? (r.MaxGpuTempC is { } g ? g >= 83d : null) : false;
         if (r.Id is "gpu" or "gpu-bench")
         {
             r.ThermalThrottling = gpuHot;
@@ -177,14 +176,14 @@ public sealed class StressGuard : IDisposable
         else if (s.Any(x => x.ClockPct != null))
         {
             bool? throttled = active.Count == 0 ? false
-                : highTemps.Count == 0 ? (bool?)null : highTemps.Max() >= 88;
+                : highTemps.Count == 0 ? null : highTemps.Max() >= 88;
             // Lifted bool? OR: true | null is true, false | null is null, so a hot GPU phase wins
             // over an unknown CPU verdict.
             r.ThermalThrottling = throttled | gpuHot;   // phase chaude + phase CPU → le pire gagne
             // Integer division: with 60 samples, more than 6 must be clock-limited before power
             // limiting is judged; staying under 78 °C while limited points to power, not heat.
             r.PowerLimited = active.Count > s.Count / 10
-                ? (highTemps.Count == 0 ? (bool?)null : highTemps.Max() < 78)
+                ? (highTemps.Count == 0 ? null : highTemps.Max() < 78)
                 : false;
         }
         // Horloge tenue — début vs fin de la fenêtre, 5 premières secondes exclues.
