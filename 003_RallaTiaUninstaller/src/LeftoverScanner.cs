@@ -150,7 +150,7 @@ public static class LeftoverScanner
         AddKey(rootHive, rootKeyPath, Confidence.High, "Entrée de désinstallation restante");
 
         // 5) Les autres clés ciblant la même application.
-        var editorBases = new List<(RegistryHive Hive, string Path)>
+        var publisherBases = new List<(RegistryHive Hive, string Path)>
         {
             (RegistryHive.LocalMachine, @"SOFTWARE"),
             (RegistryHive.LocalMachine, @"SOFTWARE\WOW6432Node"),
@@ -158,10 +158,10 @@ public static class LeftoverScanner
         // Only user hives currently loaded under HKU are searched.
         foreach (var sid in Reg.LoadedUserSids())
         {
-            editorBases.Add((RegistryHive.Users, sid + @"\Software"));
-            editorBases.Add((RegistryHive.Users, sid + @"\Software\WOW6432Node"));
+            publisherBases.Add((RegistryHive.Users, sid + @"\Software"));
+            publisherBases.Add((RegistryHive.Users, sid + @"\Software\WOW6432Node"));
         }
-        foreach (var (hive, basePath) in editorBases)
+        foreach (var (hive, basePath) in publisherBases)
         {
             // The 64-bit view is used throughout, so WOW6432Node paths are listed explicitly.
             foreach (var vendor in Reg.SubKeys(hive, basePath, RegistryView.Registry64))
@@ -209,20 +209,20 @@ public static class LeftoverScanner
             // CLSIDs are matched only by server path, which is why this step needs the install
             // folder.
             foreach (var root in new[] { @"SOFTWARE\Classes\CLSID", @"SOFTWARE\WOW6432Node\Classes\CLSID" })
-                foreach (var vendor in Reg.SubKeys(RegistryHive.LocalMachine, root, RegistryView.Registry64))
+                foreach (var clsid in Reg.SubKeys(RegistryHive.LocalMachine, root, RegistryView.Registry64))
                 {
                     ct.ThrowIfCancellationRequested();
                     // The default value of InprocServer32 is read first, then LocalServer32 as a
                     // fallback.
-                    var server = Reg.Str(RegistryHive.LocalMachine, root + @"\" + vendor + @"\InprocServer32", "",
+                    var server = Reg.Str(RegistryHive.LocalMachine, root + @"\" + clsid + @"\InprocServer32", "",
                                   RegistryView.Registry64)
-                              ?? Reg.Str(RegistryHive.LocalMachine, root + @"\" + vendor + @"\LocalServer32", "",
+                              ?? Reg.Str(RegistryHive.LocalMachine, root + @"\" + clsid + @"\LocalServer32", "",
                                   RegistryView.Registry64);
                     var dll = CommandLine.ExtractExecutable(server);
                     // The trailing backslash stops C:\Apps\Foo from also matching a sibling such
                     // as C:\Apps\Foo2.
                     if (dll?.StartsWith(installDir + @"\", StringComparison.OrdinalIgnoreCase) == true)
-                        AddKey(RegistryHive.LocalMachine, root + @"\" + vendor, Confidence.High,
+                        AddKey(RegistryHive.LocalMachine, root + @"\" + clsid, Confidence.High,
                                "Composant COM du programme");
                 }
         }
@@ -519,18 +519,18 @@ public static class LeftoverScanner
         // instead.
         if (parts[0].Equals("SYSTEM", StringComparison.OrdinalIgnoreCase))
             return true;
-        var platform = s.ToLowerInvariant();
+        var lower = s.ToLowerInvariant();
         // Refuses keys that end on a shared container such as ...\Classes or SOFTWARE\WOW6432Node.
-        foreach (var guard in new[] { @"\microsoft", @"\classes", @"\policies", @"\clients",
+        foreach (var container in new[] { @"\microsoft", @"\classes", @"\policies", @"\clients",
                                       @"\registeredapplications", @"\wow6432node" })
-            if (platform.EndsWith(guard) || platform.EndsWith(guard + @"\"))
+            if (lower.EndsWith(container) || lower.EndsWith(container + @"\"))
                 return true;
         // Keys under Software\Microsoft, Classes or Policies, directly or under WOW6432Node, are
         // refused. Uninstall entries and CLSID GUID keys are exempt so that steps 4 and 7 can
         // still report them. The (^|\\) start also matches after a user SID prefix.
-        if (Regex.IsMatch(platform, @"(^|\\)software\\(microsoft|classes|policies|wow6432node\\(microsoft|classes|policies))(\\|$)")
-            && !platform.Contains(@"\currentversion\uninstall\")
-            && !platform.Contains(@"\classes\clsid\{"))
+        if (Regex.IsMatch(lower, @"(^|\\)software\\(microsoft|classes|policies|wow6432node\\(microsoft|classes|policies))(\\|$)")
+            && !lower.Contains(@"\currentversion\uninstall\")
+            && !lower.Contains(@"\classes\clsid\{"))
             return true;
         return false;
     }
