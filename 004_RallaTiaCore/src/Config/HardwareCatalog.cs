@@ -141,7 +141,7 @@ public static partial class HardwareImageStore
     /// <summary>
     /// This shares the catalog's folder. The two name patterns cannot both match one file.
     /// </summary>
-    public static string Folder => Path.Combine(AppPaths.Root, "cache", "hw");
+    public static string Folder => HardwareCatalog.Folder;
     public static bool ValidName(string? file) => file != null && FileNameRegex().IsMatch(file);
 
     /// <summary>Expected SHA-256 of a stored image name (null = unknown name).</summary>

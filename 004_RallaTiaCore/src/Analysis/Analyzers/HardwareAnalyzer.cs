@@ -160,11 +160,11 @@ public sealed class HardwareAnalyzer : IAnalyzer
         foreach (var rule in ctx.Rules.Lists.SupportLinks)
         {
             // Any value other than "system" uses the motherboard manufacturer and product.
-            bool use = rule.Use == "system";
-            string? maker = use ? hw.System.Manufacturer : hw.Motherboard.Manufacturer;
+            bool useSystem = rule.Use == "system";
+            string? maker = useSystem ? hw.System.Manufacturer : hw.Motherboard.Manufacturer;
             if (maker is null || !rule.ManufacturerContains.Any(m => maker.Contains(m, StringComparison.OrdinalIgnoreCase)))
                 continue;
-            string? prod = use ? hw.System.Model : hw.Motherboard.Product;
+            string? prod = useSystem ? hw.System.Model : hw.Motherboard.Product;
             if (string.IsNullOrWhiteSpace(prod) && !rule.Url.Contains("{serial}")) continue;
             string url = rule.Url.Replace("{model}", Uri.EscapeDataString(prod ?? ""))
                                  .Replace("{serial}", Uri.EscapeDataString(hw.System.SerialNumber ?? ""));

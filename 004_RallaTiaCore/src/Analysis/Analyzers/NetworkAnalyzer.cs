@@ -3,7 +3,7 @@ using RallaTia.Core.Model;
 namespace RallaTia.Core.Analysis.Analyzers;
 
 /// <summary>
-/// Section 7 Réseau : APIPA, lien lent, Wi-Fi faible, DNS en panne / lent,
+/// Réseau : APIPA, lien lent, Wi-Fi faible, DNS en panne / lent,
 /// ping perdu / élevé / gigue, passerelle lente, débit bas.
 /// </summary>
 public sealed class NetworkAnalyzer : IAnalyzer

@@ -3,7 +3,7 @@ using RallaTia.Core.Model;
 namespace RallaTia.Core.Analysis.Analyzers;
 
 /// <summary>
-/// Section 6 Enthousiast : XMP/DOCP, double canal, mode Jeu/HAGS, GameDVR, HVCI,
+/// Performances : XMP/DOCP, double canal, mode Jeu/HAGS, GameDVR, HVCI,
 /// refresh / PCIe dégradés, IGPU RAM split, disque lent, plan d'alimentation.
 /// </summary>
 public sealed class PerformanceAnalyzer : IAnalyzer

@@ -95,13 +95,13 @@ public sealed class SecurityAnalyzer : IAnalyzer
             ctx.Add("sec.threats", null, new Dictionary<string, object> { ["count"] = d.RecentThreats }, evidence: d.ThreatNames, source: "MSFT_MpThreatDetection (30 j)");
 
         // Firewall
-        var fwDomains = new List<string>();
-        if (sec.Firewall.Domain == false) fwDomains.Add("Domaine");
-        if (sec.Firewall.Private == false) fwDomains.Add("Privé");
-        if (sec.Firewall.Public == false) fwDomains.Add("Public");
+        var fwProfiles = new List<string>();
+        if (sec.Firewall.Domain == false) fwProfiles.Add("Domaine");
+        if (sec.Firewall.Private == false) fwProfiles.Add("Privé");
+        if (sec.Firewall.Public == false) fwProfiles.Add("Public");
         // A disabled Domain profile alone stays Info. Public or Private off raises it to Warning.
-        if (fwDomains.Count > 0)
-            ctx.Add("sec.firewall.off", null, new Dictionary<string, object> { ["profiles"] = string.Join(", ", fwDomains) },
+        if (fwProfiles.Count > 0)
+            ctx.Add("sec.firewall.off", null, new Dictionary<string, object> { ["profiles"] = string.Join(", ", fwProfiles) },
                 source: @"HKLM\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy",
                 severity: sec.Firewall.Public == false || sec.Firewall.Private == false ? Severity.Warning : Severity.Info);
 
@@ -186,9 +186,9 @@ public sealed class SecurityAnalyzer : IAnalyzer
                 // The first space-separated token is taken as the address. Loopback and null-route
                 // lines count as blocking entries and are not reported. This branch only runs when
                 // no sensitive domain matched, so a hijack finding replaces this one.
-                var nonKernel = net.HostsEntries.Where(h => h.Split(' ')[0] is not ("127.0.0.1" or "0.0.0.0" or "::1" or "::" or "0:0:0:0:0:0:0:1")).ToList();
-                if (nonKernel.Count > 0)
-                    ctx.Add("sec.hosts.modified", null, new Dictionary<string, object> { ["count"] = nonKernel.Count }, evidence: nonKernel, source: @"C:\Windows\System32\drivers\etc\hosts");
+                var nonBlocking = net.HostsEntries.Where(h => h.Split(' ')[0] is not ("127.0.0.1" or "0.0.0.0" or "::1" or "::" or "0:0:0:0:0:0:0:1")).ToList();
+                if (nonBlocking.Count > 0)
+                    ctx.Add("sec.hosts.modified", null, new Dictionary<string, object> { ["count"] = nonBlocking.Count }, evidence: nonBlocking, source: @"C:\Windows\System32\drivers\etc\hosts");
             }
 
             // The server is shown in preference to the auto-config URL.

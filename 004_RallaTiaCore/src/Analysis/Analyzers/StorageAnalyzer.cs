@@ -58,12 +58,12 @@ public sealed class StorageAnalyzer : IAnalyzer
             {
                 // The threshold shown is the critical limit only when it is reached; otherwise it
                 // is "0".
-                bool seriously = sm.ReallocatedSectors >= ctx.T("reallocatedCrit", 50);
+                bool critical = sm.ReallocatedSectors >= ctx.T("reallocatedCrit", 50);
                 ctx.Add("storage.smart.reallocated", instance: key,
                     p: Merge(shared, "count", sm.ReallocatedSectors),
-                    measured: $"{sm.ReallocatedSectors}", threshold: seriously ? $"{ctx.T("reallocatedCrit", 50)}" : "0",
+                    measured: $"{sm.ReallocatedSectors}", threshold: critical ? $"{ctx.T("reallocatedCrit", 50)}" : "0",
                     source: "SMART 05 (Reallocated Sectors Count)",
-                    severity: seriously ? Severity.Critical : Severity.Warning);
+                    severity: critical ? Severity.Critical : Severity.Warning);
             }
 
             // Erreurs média NVMe
