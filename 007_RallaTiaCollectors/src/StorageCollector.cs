@@ -49,11 +49,11 @@ public sealed class StorageCollector : CollectorBase
         {
             // pnpByIndex is filled only here. If it stays empty, ATA SMART, failure prediction and
             // PCIe links match no disk.
-            foreach (var r in Wmi.TryQuery(Wmi.Ns, "SELECT Index, PNPDeviceID FROM Win32_DiskDrive"))
+            foreach (var r in Wmi.TryQuery(Wmi.Cimv2, "SELECT Index, PNPDeviceID FROM Win32_DiskDrive"))
                 if (r.Int("Index") is int i && r.Str("PNPDeviceID") is { } pnp) pnpByIndex[i] = pnp;
         });
 
-        foreach (var r in Wmi.TryQuery(Wmi.St,
+        foreach (var r in Wmi.TryQuery(Wmi.Storage,
                      "SELECT DeviceId, FriendlyName, SerialNumber, FirmwareVersion, BusType, MediaType, " +
                      "Size, HealthStatus, OperationalStatus FROM MSFT_PhysicalDisk"))
         {
@@ -77,7 +77,7 @@ public sealed class StorageCollector : CollectorBase
 
         // Repli sur Win32_DiskDrive (root\cimv2) quand MSFT_PhysicalDisk ne renvoie aucun disque.
         if (st.Disks.Count == 0)
-            foreach (var r in Wmi.TryQuery(Wmi.Ns,
+            foreach (var r in Wmi.TryQuery(Wmi.Cimv2,
                          "SELECT Index, Model, SerialNumber, Size, InterfaceType, Status FROM Win32_DiskDrive"))
                 st.Disks.Add(new DiskInfo
                 {
@@ -93,7 +93,7 @@ public sealed class StorageCollector : CollectorBase
         ctx.Status(Id, "Compteurs de fiabilité", 0.25);
         ctx.Safe(Id, () =>
         {
-            foreach (var r in Wmi.TryQuery(Wmi.St,
+            foreach (var r in Wmi.TryQuery(Wmi.Storage,
                          "SELECT DeviceId, Temperature, TemperatureMax, Wear, PowerOnHours, " +
                          "ReadErrorsUncorrected, WriteErrorsUncorrected, StartStopCycleCount " +
                          "FROM MSFT_StorageReliabilityCounter"))
@@ -146,7 +146,7 @@ public sealed class StorageCollector : CollectorBase
         ctx.Status(Id, "Prédiction de panne", 0.75);
         ctx.Safe(Id, () =>
         {
-            foreach (var r in Wmi.TryQuery(Wmi.Root, "SELECT InstanceName, PredictFailure FROM MSStorageDriver_FailurePredictStatus"))
+            foreach (var r in Wmi.TryQuery(Wmi.WmiRoot, "SELECT InstanceName, PredictFailure FROM MSStorageDriver_FailurePredictStatus"))
             {
                 var d = MatchDisk(st, pnpByIndex, r.Str("InstanceName"));
                 if (d != null) d.Smart.PredictFailure = r.Bool("PredictFailure");
@@ -183,7 +183,7 @@ public sealed class StorageCollector : CollectorBase
         var thresholds = new Dictionary<string, Dictionary<int, int>>(StringComparer.OrdinalIgnoreCase);
         // Thresholds are keyed by InstanceName, ignoring case, so the SMART data loop can find its
         // table by the same name.
-        foreach (var r in Wmi.TryQuery(Wmi.Root,
+        foreach (var r in Wmi.TryQuery(Wmi.WmiRoot,
                      "SELECT InstanceName, VendorSpecific FROM MSStorageDriver_FailurePredictThresholds"))
         {
             var inst = r.Str("InstanceName");
@@ -197,7 +197,7 @@ public sealed class StorageCollector : CollectorBase
             thresholds[inst] = map;
         }
 
-        foreach (var r in Wmi.TryQuery(Wmi.Root,
+        foreach (var r in Wmi.TryQuery(Wmi.WmiRoot,
                      "SELECT InstanceName, VendorSpecific FROM MSStorageDriver_ATAPISmartData"))
         {
             var inst = r.Str("InstanceName");
@@ -277,7 +277,7 @@ public sealed class StorageCollector : CollectorBase
 
     private static void Partitions(StorageInfo st)
     {
-        foreach (var r in Wmi.TryQuery(Wmi.St,
+        foreach (var r in Wmi.TryQuery(Wmi.Storage,
                      "SELECT DiskNumber, PartitionNumber, DriveLetter, Size, GptType, MbrType, IsSystem, IsHidden " +
                      "FROM MSFT_Partition"))
         {
@@ -314,7 +314,7 @@ public sealed class StorageCollector : CollectorBase
         var letter = (Environment.GetEnvironmentVariable("SystemDrive") ?? "C:").TrimEnd(':', '\\');
         // Escapes backslashes and quotes so the letter stays inside the WQL string literal.
         var escaped = letter.Replace("\\", "\\\\").Replace("'", "\\'");
-        return Wmi.TryQuery(Wmi.St,
+        return Wmi.TryQuery(Wmi.Storage,
             $"SELECT DiskNumber FROM MSFT_Partition WHERE DriveLetter='{escaped}'").FirstOrDefault()?.Int("DiskNumber");
     }
 
@@ -340,7 +340,7 @@ public sealed class StorageCollector : CollectorBase
             };
         }
 
-        foreach (var r in Wmi.TryQuery(Wmi.Ns,
+        foreach (var r in Wmi.TryQuery(Wmi.Cimv2,
                      "SELECT DriveLetter, Label, FileSystem, Capacity, FreeSpace, DriveType, DirtyBitSet FROM Win32_Volume"))
         {
             var size = r.Long("Capacity") ?? 0;

@@ -42,8 +42,8 @@ public sealed class ThermalCollector : CollectorBase
             bool known = Kernel32.GetSystemPowerStatus(ref ps);
             // 128 means the PC has no battery.
             if (known && ps.BatteryFlag == 128) return;
-            long? full = Wmi.TryQuery(Wmi.Root, "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity").FirstOrDefault()?.Long("FullChargedCapacity");
-            long? design = Wmi.TryQuery(Wmi.Root, "SELECT DesignedCapacity FROM BatteryStaticData").FirstOrDefault()?.Long("DesignedCapacity");
+            long? full = Wmi.TryQuery(Wmi.WmiRoot, "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity").FirstOrDefault()?.Long("FullChargedCapacity");
+            long? design = Wmi.TryQuery(Wmi.WmiRoot, "SELECT DesignedCapacity FROM BatteryStaticData").FirstOrDefault()?.Long("DesignedCapacity");
             if (!known && full is null) return;
             th.Battery = new BatteryInfo
             {

@@ -78,7 +78,7 @@ public sealed class WinSatTest : IScanModule
         var tests = ctx.Report.Tests ??= new ActiveTestsInfo();
         ctx.Status(Id, "winsat formal", 0.1);
         await ProcessRunner.RunAsync(ProcessRunner.Sys("winsat.exe"), "formal", TimeSpan.FromMinutes(10), ct, null, null, true);
-        var row = Wmi.First(Wmi.Ns, "SELECT CPUScore, MemoryScore, GraphicsScore, D3DScore, DiskScore FROM Win32_WinSAT");
+        var row = Wmi.First(Wmi.Cimv2, "SELECT CPUScore, MemoryScore, GraphicsScore, D3DScore, DiskScore FROM Win32_WinSAT");
         if (row is null) return;
         tests.WinSat = new WinSatInfo
         {

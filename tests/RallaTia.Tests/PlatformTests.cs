@@ -72,8 +72,8 @@ public class PlatformTests
         Assert.Empty(Reg.Values(RegistryHive.CurrentUser, "Environment"));
         Assert.Empty(Reg.LoadedUserSids());
         Assert.Equal("HKLM", Reg.HivePrefix(RegistryHive.LocalMachine));
-        Assert.Empty(Wmi.TryQuery(Wmi.Ns, "SELECT Name FROM Win32_Processor"));
-        Assert.Null(Wmi.First(Wmi.Ns, "SELECT Name FROM Win32_Processor"));
+        Assert.Empty(Wmi.TryQuery(Wmi.Cimv2, "SELECT Name FROM Win32_Processor"));
+        Assert.Null(Wmi.First(Wmi.Cimv2, "SELECT Name FROM Win32_Processor"));
     }
 
     [Fact]

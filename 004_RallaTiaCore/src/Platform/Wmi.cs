@@ -6,9 +6,9 @@ namespace RallaTia.Core.Platform;
 /// <summary>WMI queries, each row copied into a <see cref="WmiRow"/>.</summary>
 public static class Wmi
 {
-    public const string Ns = @"root\cimv2";
-    public const string St = @"root\Microsoft\Windows\Storage";
-    public const string Root = @"root\wmi";
+    public const string Cimv2 = @"root\cimv2";
+    public const string Storage = @"root\Microsoft\Windows\Storage";
+    public const string WmiRoot = @"root\wmi";
 
     /// <summary>Throws what WMI throws (ManagementException, or PlatformNotSupportedException off Windows).</summary>
     public static List<WmiRow> Query(string ns, string wql, int timeoutSec = 30)
