@@ -63,7 +63,7 @@ public sealed class GameTestsModule : IScanModule
     /// <summary>Time allowed to start the game (5 min).</summary>
     public static readonly TimeSpan LiveWait = TimeSpan.FromMinutes(5);
 
-    public string Id => "stress.games";
+    public string Id => ModuleIds.Games;
     public ModuleKind Kind => ModuleKind.ActiveTest;
     public TimeSpan Estimate => TimeSpan.FromMinutes(4);
 
