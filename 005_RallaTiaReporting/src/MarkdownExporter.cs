@@ -15,12 +15,12 @@ public static class MarkdownExporter
         var sb = new StringBuilder();
         // The date is formatted with the report language's culture, so "g" gives a day-first short
         // date and time in both cases.
-        var cInvIso = CultureInfo.GetCultureInfo(fr ? "fr-FR" : "en-GB");
+        var culture = CultureInfo.GetCultureInfo(fr ? "fr-FR" : "en-GB");
         sb.AppendLine($"# RallaTia — {r.Meta.MachineName ?? (fr ? "Rapport" : "Report")}");
         sb.AppendLine();
         // The timestamp is shown in the local time zone of the machine doing the export, not the
         // scanned one.
-        sb.AppendLine($"*{(fr ? "Analyse du" : "Scan of")} {r.Meta.CreatedUtc.ToLocalTime().ToString("g", cInvIso)}{(fr ? " — profil" : " — profile")} {r.Meta.Profile} — RallaTia {r.Meta.ToolVersion}*");
+        sb.AppendLine($"*{(fr ? "Analyse du" : "Scan of")} {r.Meta.CreatedUtc.ToLocalTime().ToString("g", culture)}{(fr ? " — profil" : " — profile")} {r.Meta.Profile} — RallaTia {r.Meta.ToolVersion}*");
         sb.AppendLine();
 
         if (r.Score is { } score)
