@@ -234,9 +234,9 @@ public sealed class ApiClient : IDisposable
         // The 16 MiB limit is checked on the announced length and again on the bytes actually
         // read, because a response may carry no ContentLength. A null length passes this first
         // test.
-        if (!resp.IsSuccessStatusCode || resp.Content.Headers.ContentLength > 16L * 1024 * 1024) return;
+        if (!resp.IsSuccessStatusCode || resp.Content.Headers.ContentLength > HardwareCatalog.MaxBytes) return;
         byte[] data = await resp.Content.ReadAsByteArrayAsync(ct);
-        if (data.Length > 16L * 1024 * 1024) return;
+        if (data.Length > HardwareCatalog.MaxBytes) return;
         HardwareCatalog.Install(rules, data);
     }
 
@@ -256,7 +256,7 @@ public sealed class ApiClient : IDisposable
                 // Each image is limited to 512 KiB. The announced length is checked first. The
                 // streamed read then stops once the buffer exceeds the limit, and an oversized
                 // image is dropped instead of written.
-                if (!resp.IsSuccessStatusCode || resp.Content.Headers.ContentLength > 512 * 1024) continue;
+                if (!resp.IsSuccessStatusCode || resp.Content.Headers.ContentLength > HardwareImageStore.MaxBytes) continue;
                 await using var stream = await resp.Content.ReadAsStreamAsync(ct);
                 using var buffer = new MemoryStream();
                 var chunk = new byte[16 * 1024];
@@ -264,9 +264,9 @@ public sealed class ApiClient : IDisposable
                 while ((k = await stream.ReadAsync(chunk, ct)) > 0)
                 {
                     buffer.Write(chunk, 0, k);
-                    if (buffer.Length > 512 * 1024) break; // garde-fou de taille
+                    if (buffer.Length > HardwareImageStore.MaxBytes) break; // garde-fou de taille
                 }
-                if (buffer.Length <= 512 * 1024)
+                if (buffer.Length <= HardwareImageStore.MaxBytes)
                     HardwareImageStore.Write(file, buffer.ToArray());
             }
             catch (HttpRequestException) { /* hors ligne */ }
