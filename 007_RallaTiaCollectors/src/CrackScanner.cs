@@ -98,10 +98,10 @@ public static class CrackScanner
         var sw = Stopwatch.StartNew();
         var entries = 0;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var deepSteamRoots = new List<string>(); // DLL Steam trouvées, à inspecter
+        var steamApiDlls = new List<string>(); // DLL Steam trouvées, à inspecter
         // Steam libraries come first from Roots, so the breadth-first walk covers them before the
         // 20 s or 400,000-entry budget runs out.
-        var roots = new Queue<(string path, int depth)>(Roots(steamLibs).Select(r => (r.path, r.depth)));
+        var roots = new Queue<(string path, int depth)>(Roots(steamLibs));
         var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         while (roots.Count > 0 && sw.Elapsed < FolderBudget && entries < MaxEntries)
@@ -139,7 +139,7 @@ public static class CrackScanner
                         if (byFile.GetValueOrDefault(entry.Name) is { } label && seen.Add(dir))
                             found.Add(new CrackEvidence { Kind = "game", Label = label, Path = dir });
                         if (entry.Name.Equals("steam_api.dll", StringComparison.OrdinalIgnoreCase) || entry.Name.Equals("steam_api64.dll", StringComparison.OrdinalIgnoreCase))
-                            deepSteamRoots.Add(entry.FullName);
+                            steamApiDlls.Add(entry.FullName);
                     }
                     if (entries >= MaxEntries) break;
                 }
@@ -148,7 +148,7 @@ public static class CrackScanner
         }
 
         // Jeu Steam au crack : jeu copié hors de Steam avec une DLL Steam modifiée.
-        foreach (var api in deepSteamRoots.Take(200))
+        foreach (var api in steamApiDlls.Take(200))
         {
             var gameDir = Path.GetDirectoryName(api)!;
             // Libraries end with '\' (see SteamLibraries), so the prefix test cannot match a

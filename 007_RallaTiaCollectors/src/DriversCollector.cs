@@ -9,7 +9,7 @@ namespace RallaTia.Collectors;
 
 public sealed class DriversCollector : CollectorBase
 {
-    public override string Id => "drivers";
+    public override string Id => ModuleIds.Drivers;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(10);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

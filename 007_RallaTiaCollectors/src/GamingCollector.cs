@@ -15,7 +15,7 @@ namespace RallaTia.Collectors;
 /// </summary>
 public sealed class GamingCollector : CollectorBase
 {
-    public override string Id => "gaming";
+    public override string Id => ModuleIds.Gaming;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(2);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

@@ -12,7 +12,7 @@ namespace RallaTia.Collectors;
 
 public sealed class HardwareCollector : CollectorBase
 {
-    public override string Id => "hardware";
+    public override string Id => ModuleIds.Hardware;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(5);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)
@@ -66,13 +66,13 @@ public sealed class HardwareCollector : CollectorBase
             // With no processor row, hw.Cpu keeps only the background-load values.
             if (c is null) return;
             var idle = hw.Cpu.IdleLoadPercent;          // garder la mesure faite plus tôt
-            var load = hw.Cpu.TopProcesses;
+            var top = hw.Cpu.TopProcesses;
             // BackgroundLoad already wrote into the previous CpuInfo. Building a new object
             // without the two saved values would drop them.
             hw.Cpu = new CpuInfo
             {
                 IdleLoadPercent = idle,
-                TopProcesses = load,
+                TopProcesses = top,
                 Name = Regex.Replace(c.Str("Name") ?? "", @"\s+", " "), Manufacturer = c.Str("Manufacturer"),
                 Cores = cpus.Sum(x => x.Int("NumberOfCores") ?? 0),
                 Threads = cpus.Sum(x => x.Int("NumberOfLogicalProcessors") ?? 0),
@@ -99,21 +99,21 @@ public sealed class HardwareCollector : CollectorBase
             hw.Displays = Displays.Enumerate().Select(d =>
             {
                 // Displays with no match keep the values from Enumerate.
-                var m = monitors.FirstOrDefault(x => string.Equals(x.GdiDevice, d.gdi, StringComparison.OrdinalIgnoreCase));
+                var m = monitors.FirstOrDefault(x => string.Equals(x.GdiDevice, d.Gdi, StringComparison.OrdinalIgnoreCase));
                 if (m is not null)
                 {
-                    d.@out.Name = m.FriendlyName ?? d.@out.Name;
+                    d.Info.Name = m.FriendlyName ?? d.Info.Name;
                     // Model becomes null when FriendlyName is null, even though Name keeps its old
                     // value.
-                    d.@out.Model = m.FriendlyName;
-                    d.@out.Manufacturer = m.Manufacturer;
-                    d.@out.Year = m.Year;
-                    d.@out.SizeInches = m.SizeInches;
-                    d.@out.Connection = m.Connection;
-                    d.@out.HdrSupported = m.HdrSupported;
-                    d.@out.HdrEnabled = m.HdrEnabled;
+                    d.Info.Model = m.FriendlyName;
+                    d.Info.Manufacturer = m.Manufacturer;
+                    d.Info.Year = m.Year;
+                    d.Info.SizeInches = m.SizeInches;
+                    d.Info.Connection = m.Connection;
+                    d.Info.HdrSupported = m.HdrSupported;
+                    d.Info.HdrEnabled = m.HdrEnabled;
                 }
-                return d.@out;
+                return d.Info;
             }).ToList();
         });
     }
@@ -164,13 +164,13 @@ public sealed class HardwareCollector : CollectorBase
         // Zero from both the part-number and SMBIOS sources leaves RatedSpeedMts null.
         mem.RatedSpeedMts = Math.Max(rated, 0) > 0 ? Math.Max(rated, 0) : null;
         // XMP : fréquence configurée sur une vitesse JEDEC, notablement en dessous de la vitesse nominale
-        if (mem.ConfiguredSpeedMts is { } cfg0 and > 0 && mem.RatedSpeedMts is { } rat0)
+        if (mem.ConfiguredSpeedMts is { } configured and > 0 && mem.RatedSpeedMts is { } ratedMts)
         {
             int[] jedec = mem.Type == "DDR5" ? JedecDdr5 : mem.Type == "DDR4" ? JedecDdr4 : [];
             // Configured speed within 34 MT/s of a JEDEC step and at least 200 below rated counts.
             // Example: DDR4 configured 2133 with rated 3600 gives true; configured 3200 with rated
             // 3600 gives false. Types other than DDR4 and DDR5 never set the flag.
-            mem.XmpLikelyDisabled = jedec.Length > 0 && jedec.Any(j => Math.Abs(j - cfg0) <= 34) && (rat0 - cfg0 >= 200);
+            mem.XmpLikelyDisabled = jedec.Length > 0 && jedec.Any(j => Math.Abs(j - configured) <= 34) && (ratedMts - configured >= 200);
         }
         // Mode bicanal
         if (mem.Modules.Count == 1) mem.DualChannelLikely = false;
@@ -346,8 +346,8 @@ public sealed class HardwareCollector : CollectorBase
                 // The first adapter whose DriverDesc equals the WMI name decides. An AMD card with
                 // no RadeonSoftwareVersion returns null rather than the raw version.
                 if (!string.Equals(Reg.Str(RegistryHive.LocalMachine, $"{root}\\{sub}", "DriverDesc"), g.Name, StringComparison.OrdinalIgnoreCase)) continue;
-                var sw = Reg.Str(RegistryHive.LocalMachine, $"{root}\\{sub}", "RadeonSoftwareVersion");
-                if (!string.IsNullOrEmpty(sw)) return sw;
+                var radeon = Reg.Str(RegistryHive.LocalMachine, $"{root}\\{sub}", "RadeonSoftwareVersion");
+                if (!string.IsNullOrEmpty(radeon)) return radeon;
             }
             return null;
         }

@@ -13,7 +13,7 @@ namespace RallaTia.Collectors;
 
 public sealed class NetworkCollector : CollectorBase
 {
-    public override string Id => "network";
+    public override string Id => ModuleIds.Network;
 
     /// <summary>
     /// Markers are matched as case-insensitive substrings of the description or the name.

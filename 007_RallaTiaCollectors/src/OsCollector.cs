@@ -17,7 +17,7 @@ namespace RallaTia.Collectors;
 // tweaks, services, bcdedit.
 public sealed class OsCollector : CollectorBase
 {
-    public override string Id => "os";
+    public override string Id => ModuleIds.Os;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(6);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

@@ -11,7 +11,7 @@ namespace RallaTia.Collectors;
 /// <summary>Périphériques USB, imprimantes, audio (Windows uniquement).</summary>
 public sealed class PeripheralsCollector : CollectorBase
 {
-    public override string Id => "peripherals";
+    public override string Id => ModuleIds.Peripherals;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(4);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

@@ -15,7 +15,7 @@ namespace RallaTia.Collectors;
 /// <summary>Antivirus, Defender, pare-feu, UAC, exclusions, comptes admin — zéro appel d'API Windows Security.</summary>
 public sealed class SecurityCollector : CollectorBase
 {
-    public override string Id => "security";
+    public override string Id => ModuleIds.Security;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(45);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

@@ -18,7 +18,7 @@ public sealed class SoftwareCollector : CollectorBase
     private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
     private const string Uninstall32Path = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
 
-    public override string Id => "software";
+    public override string Id => ModuleIds.Software;
 
     public override TimeSpan Estimate => TimeSpan.FromSeconds(15);
 

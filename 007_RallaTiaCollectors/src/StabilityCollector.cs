@@ -15,7 +15,7 @@ namespace RallaTia.Collectors;
 public sealed class StabilityCollector : CollectorBase
 {
     private const int Days = 30;
-    public override string Id => "stability";
+    public override string Id => ModuleIds.Stability;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(12);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

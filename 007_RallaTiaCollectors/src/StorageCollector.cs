@@ -14,7 +14,7 @@ namespace RallaTia.Collectors;
 /// </summary>
 public sealed class StorageCollector : CollectorBase
 {
-    public override string Id => "storage";
+    public override string Id => ModuleIds.Storage;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(6);
 
     // Attributs SMART constructeur connus (ATA standard).

@@ -10,7 +10,7 @@ namespace RallaTia.Collectors;
 /// <summary>Temperatures at rest, battery wear and mains state, and the active power plan.</summary>
 public sealed class ThermalCollector : CollectorBase
 {
-    public override string Id => "thermal";
+    public override string Id => ModuleIds.Thermal;
 
     /// <summary>GUID of Windows' "Power saver" plan.</summary>
     private const string PowerSaverGuid = "a1841308-3541-4fab-bc81-f71556f20b4a";

@@ -7,7 +7,7 @@ namespace RallaTia.Collectors;
 
 public sealed class UpdatesCollector : CollectorBase
 {
-    public override string Id => "updates";
+    public override string Id => ModuleIds.Updates;
     public override TimeSpan Estimate => TimeSpan.FromSeconds(10);
 
     protected override void Collect(ScanContext ctx, CancellationToken ct)

@@ -7,7 +7,7 @@ namespace RallaTia.Collectors.Native;
 public static class Displays
 {
     /// <summary>One entry per screen attached to the desktop, keyed by its GDI name (\\.\DISPLAY1); empty on failure.</summary>
-    public static IEnumerable<(string gdi, DisplayInfo @out)> Enumerate()
+    public static IEnumerable<(string Gdi, DisplayInfo Info)> Enumerate()
     {
         var list = new List<(string, DisplayInfo)>();
         try

@@ -218,7 +218,7 @@ public partial class ScanView : UserControl, INavigable
             int n = 0;
             // The primary screen sorts first, so the default selection and number 1 are the
             // primary.
-            foreach (var (gdi, info) in RallaTia.Collectors.Native.Displays.Enumerate().OrderByDescending(x => x.@out.Primary))
+            foreach (var (gdi, info) in RallaTia.Collectors.Native.Displays.Enumerate().OrderByDescending(x => x.Info.Primary))
             {
                 n++;
                 var name = string.Join(" ", new[] { info.Manufacturer, info.Model }.Where(x => !string.IsNullOrWhiteSpace(x)));
