@@ -373,7 +373,7 @@ public sealed class OsCollector : CollectorBase
                 // Trimming removes the separator when one field is empty, so "X | " shows as "X".
                 output.Add(new Evidence(rule.Name, "Propriétaire enregistré : " + owner.Trim(' ', '|')));
             }
-            foreach (string rx in rule.OemContains
+            foreach (string o in rule.OemContains
                 .Where(o => oem.Contains(o, StringComparison.OrdinalIgnoreCase)))
             {
                 output.Add(new Evidence(rule.Name, "Informations OEM : " + oem.Trim(' ', '|')));

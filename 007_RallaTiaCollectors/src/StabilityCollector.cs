@@ -66,7 +66,7 @@ public sealed class StabilityCollector : CollectorBase
                     if (ev.TimeCreated is { } tc && (c.LastUtc == null || tc.ToUniversalTime() > c.LastUtc)) c.LastUtc = tc.ToUniversalTime();
                 }
             // Only the 30 applications with the most crashes are kept.
-            st.AppCrashes = apps.Values.OrderByDescending(c => c.Count).Take(Days).ToList();
+            st.AppCrashes = apps.Values.OrderByDescending(c => c.Count).Take(30).ToList();
         });
         ctx.Status(Id, "Indice de fiabilité", 0.9);
         ctx.Safe(Id, () =>
@@ -74,7 +74,7 @@ public sealed class StabilityCollector : CollectorBase
             // WMI renvoie 0–10 (parfois des valeurs négatives pour les indices « non disponibles »).
             // On part de la lecture la plus récente encore valable puis on retient le jour le plus
             // défavorable de la fenêtre, qui résume mieux la période qu'une moyenne d'index.
-            var samples = RallaTia.Core.Platform.Wmi.TryQuery("root\\cimv2", "SELECT SystemStabilityIndex, TimeGenerated FROM Win32_ReliabilityStabilityMetrics WHERE TimeGenerated >= '"
+            var samples = Wmi.TryQuery("root\\cimv2", "SELECT SystemStabilityIndex, TimeGenerated FROM Win32_ReliabilityStabilityMetrics WHERE TimeGenerated >= '"
                     + System.Management.ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddDays(-Days)) + "'")
                 .Select(r => (d: r.Dbl("SystemStabilityIndex"), t: r.Date("TimeGenerated")))
                 .Where(r => r.d is >= 0 and <= 10 && r.t is { } t && t >= DateTime.Now.AddDays(-Days))
@@ -162,7 +162,7 @@ public sealed class StabilityCollector : CollectorBase
             using (ev)
             {
                 // Events are grouped by source and ID. A missing provider name falls under "?".
-                var key = (ev.ProviderName ?? "?", ev.Id);
+                var key = (Source: ev.ProviderName ?? "?", ev.Id);
                 var time = ev.TimeCreated?.ToUniversalTime();
                 if (!map.TryGetValue(key, out var s))
                 {
@@ -172,7 +172,7 @@ public sealed class StabilityCollector : CollectorBase
                     try { sample = ev.FormatDescription()?.Split('\n')[0].Trim(); } catch { }
                     // Only the first line is kept, cut to 200 characters. Because events arrive
                     // newest first, it comes from the latest occurrence.
-                    map[key] = s = new EventSummary { Source = key.Item1, EventId = key.Id, Sample = sample?.Length > 200 ? sample[..200] : sample };
+                    map[key] = s = new EventSummary { Source = key.Source, EventId = key.Id, Sample = sample?.Length > 200 ? sample[..200] : sample };
                 }
                 s.Count++;
                 if (time is { } t)

@@ -88,7 +88,7 @@ public sealed class SensorHub : IDisposable
                         var pkg = hw.Sensors.Where(s => s.SensorType == SensorType.Temperature && s.Value > 0)
                             .OrderByDescending(s => s.Name.Contains("Package") || s.Name.Contains("Tctl") || s.Name.Contains("Max"))
                             .FirstOrDefault()?.Value;
-                        if (pkg is not null) { cpuTemp = (float)pkg; }
+                        if (pkg is not null) { cpuTemp = pkg; }
                         cpuPower = hw.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Power &&
                             s.Name.Contains("Package") && s.Value > 0)?.Value;
                         cpuClocks.AddRange(hw.Sensors.Where(s => s.SensorType == SensorType.Clock && s.Name.StartsWith("Core #") && s.Value > 0).Select(s => Math.Round(s.Value!.Value)));
