@@ -316,7 +316,7 @@ public partial class FollowView : UserControl, INavigable
                 var progress = new Progress<ScanProgress>(p =>
                     StatusText.Text = Loc.T("follow.reporting") + "  " + Loc.T("module." + p.Module));
 
-                var modules = new[] { "hardware", "os", "drivers", "thermal", "gaming" };
+                var modules = new[] { ModuleIds.Hardware, ModuleIds.Os, ModuleIds.Drivers, ModuleIds.Thermal, ModuleIds.Gaming };
                 var (report, folder) = await ScanService.RunAsync(
                     "follow", modules, AppState.Prefs.AdvancedSensors, progress,
                     beforePublish: r =>

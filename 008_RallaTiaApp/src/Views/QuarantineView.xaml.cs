@@ -24,7 +24,7 @@ public partial class QuarantineView : UserControl, INavigable
         InitializeComponent();
     }
 
-    public void OnNavigatedTo(object parameter)
+    public void OnNavigatedTo(object? parameter)
     {
         List.ItemsSource = Quarantine.List().Select(q => new Row(q.Folder, q.Manifest)).ToList();
     }
@@ -42,7 +42,7 @@ public partial class QuarantineView : UserControl, INavigable
         catch (Exception ex) { Dialogs.Error(ex.Message); }
         // Rebuilds the list after every attempt, failed or not. Row raises no change
         // notifications, so the button text and enabled state only change through new rows.
-        OnNavigatedTo(null!);
+        OnNavigatedTo(null);
     }
 
     private void OnOpenFolder(object sender, RoutedEventArgs e)

@@ -103,7 +103,7 @@ public partial class ReportView : UserControl, INavigable
         }
         else if (AppState.ReportFolder is { } folder)
         {
-            Show(new Uri(Path.Combine(folder, "rapport.html")));
+            Show(new Uri(Path.Combine(folder, ReportStore.HtmlName)));
         }
     }
 
@@ -173,7 +173,7 @@ public partial class ReportView : UserControl, INavigable
                 bool http = uri.Scheme is "http" or "https";
                 // Only http(s) is filtered. file: and other schemes pass, which is how the static
                 // rapport.html loads.
-                bool report = http && uri.Host is "benchmark.localhost" or "localhost" or "127.0.0.1";
+                bool report = http && uri.Host is BuildConfig.LocalHostName or "localhost" or "127.0.0.1";
                 if (http && !report)
                 {
                     // any link that isn't the report itself (external results link, site…) opens
@@ -427,7 +427,7 @@ public partial class ReportView : UserControl, INavigable
             return;
         }
         // Overwrites any earlier PDF of the same report.
-        string file = Path.Combine(AppState.ReportFolder, "rapport.pdf");
+        string file = Path.Combine(AppState.ReportFolder, ReportStore.PdfName);
         var settings = Web.CoreWebView2.Environment.CreatePrintSettings();
         settings.ShouldPrintBackgrounds = true;
         settings.ShouldPrintHeaderAndFooter = false;
@@ -449,7 +449,7 @@ public partial class ReportView : UserControl, INavigable
         }
         else if (AppState.ReportFolder is { } folder)
         {
-            OpenExternal(Path.Combine(folder, "rapport.html"));
+            OpenExternal(Path.Combine(folder, ReportStore.HtmlName));
         }
     }
 

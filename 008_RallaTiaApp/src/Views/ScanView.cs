@@ -120,7 +120,7 @@ public partial class ScanView : UserControl, INavigable
         var selected = Selected();
         EstimateText.Text = Loc.T("scan.duration", ScanService.FormatDuration(ScanService.Estimate(selected)));
         // Matches "stress" and ids like "stress.gpu", but not "stressx".
-        bool stress = selected.Any(i => i == "stress" || i.StartsWith("stress.", StringComparison.Ordinal));
+        bool stress = selected.Any(i => i == ModuleIds.Stress || i.StartsWith("stress.", StringComparison.Ordinal));
         StressWarning.Visibility = stress ? Visibility.Visible : Visibility.Collapsed;
         GpuOptions.Visibility = stress ? Visibility.Visible : Visibility.Collapsed;
         string? batteryProblem = stress ? StressGuard.BatteryProblem() : null;

@@ -3,7 +3,6 @@ using RallaTia.App.Services;
 using RallaTia.Core.Config;
 using RallaTia.Core.I18n;
 using RallaTia.Net;
-using I18n = RallaTia.Core.I18n.Loc;
 
 namespace RallaTia.App.Views;
 
@@ -22,7 +21,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl, INaviga
         _loading = true;
         // Index 1 is the "en" item in the XAML; any other language selects index 0 ("fr"). The
         // XAML order must stay in step.
-        LanguageBox.SelectedIndex = I18n.Instance.Language == "en" ? 1 : 0;
+        LanguageBox.SelectedIndex = Loc.Instance.Language == "en" ? 1 : 0;
         // Indices follow the XAML item order: system 0, light 1, dark 2. Unknown values fall back
         // to system.
         ThemeBox.SelectedIndex = AppState.Prefs.Theme switch
@@ -33,15 +32,15 @@ public partial class SettingsView : System.Windows.Controls.UserControl, INaviga
         };
         _loading = false;
 
-        VersionText.Text = I18n.T("settings.version", ScanService.Version, Core.Analysis.RulesProvider.Current.Version);
-        UrlText.Text = I18n.T("settings.localUrl", AppState.Server?.BaseUrl ?? "—");
-        FolderText.Text = I18n.T("settings.dataFolder", AppPaths.Root);
+        VersionText.Text = Loc.T("settings.version", ScanService.Version, Core.Analysis.RulesProvider.Current.Version);
+        UrlText.Text = Loc.T("settings.localUrl", AppState.Server?.BaseUrl ?? "—");
+        FolderText.Text = Loc.T("settings.dataFolder", AppPaths.Root);
         UpdateButton.IsEnabled = BuildConfig.OnlineEnabled;
-        UpdateText.Text = BuildConfig.OnlineEnabled ? "" : I18n.T("settings.updatesDisabled");
+        UpdateText.Text = BuildConfig.OnlineEnabled ? "" : Loc.T("settings.updatesDisabled");
 
         var p = AppState.Prefs;
         AutoShareBox.IsChecked = p.AutoShare;
-        AutoShareHint.Text = I18n.T("settings.autoShareHint", ShareService.ServerHost);
+        AutoShareHint.Text = Loc.T("settings.autoShareHint", ShareService.ServerHost);
         MaskNamesBox.IsChecked = p.MaskNames;
         MaskSerialsBox.IsChecked = p.MaskSerials;
         MaskNetworkBox.IsChecked = p.MaskNetwork;
@@ -68,7 +67,7 @@ public partial class SettingsView : System.Windows.Controls.UserControl, INaviga
     private void OnLanguage(object sender, SelectionChangedEventArgs e)
     {
         if (_loading || LanguageBox.SelectedItem is not ComboBoxItem item || item.Tag is not string lang) return;
-        I18n.Instance.SetLanguage(lang);
+        Loc.Instance.SetLanguage(lang);
         AppState.Prefs.Language = lang;
         AppState.Prefs.Save();
         // Re-runs the fill so every localized text is rebuilt in the new language.
@@ -102,11 +101,11 @@ public partial class SettingsView : System.Windows.Controls.UserControl, INaviga
             var manifest = await api.CheckUpdateAsync();
             if (manifest is null)
             {
-                UpdateText.Text = I18n.T("settings.upToDate", Core.Analysis.RulesProvider.Current.Version);
+                UpdateText.Text = Loc.T("settings.upToDate", Core.Analysis.RulesProvider.Current.Version);
                 return;
             }
             // Notes may have no entry for the current language. Concatenating null adds nothing.
-            if (!Dialogs.Ask(I18n.T("settings.updateAvailable", manifest.Version) + "\n\n" + manifest.Notes.GetValueOrDefault(I18n.Instance.Language), false)) return;
+            if (!Dialogs.Ask(Loc.T("settings.updateAvailable", manifest.Version) + "\n\n" + manifest.Notes.GetValueOrDefault(Loc.Instance.Language), false)) return;
             // Created on the UI thread, so reports arrive there. With P0, 0.42 shows as 42
             // percent.
             var progress = new System.Progress<double>(p => UpdateText.Text = $"{p:P0}");

@@ -8,7 +8,6 @@ using RallaTia.Collectors;
 using RallaTia.Core.Analysis;
 using RallaTia.Core.I18n;
 using RallaTia.Core.Model;
-using I18n = RallaTia.Core.I18n.Loc;
 
 namespace RallaTia.App.Views;
 
@@ -88,7 +87,7 @@ public partial class UninstallView : System.Windows.Controls.UserControl, INavig
         public string Publisher => Program.Publisher ?? "";
         public string Version => Program.Version ?? "";
         public string Size => Program.SizeBytes is long size
-            ? Localized.FormatBytes(size, I18n.Instance.Language)
+            ? Localized.FormatBytes(size, Loc.Instance.Language)
             : "";
         /// <summary>
         /// Unknown kinds show "Superflu"; "pup" and "adware" share one label.
