@@ -22,7 +22,7 @@ public sealed class DiskSpeedTest : IScanModule
     private const FileOptions NoBuffering = (FileOptions)0x20000000;
     private static readonly TimeSpan RandDuration = TimeSpan.FromSeconds(5);
 
-    public string Id => "test.diskspeed";
+    public string Id => ModuleIds.DiskSpeed;
     public ModuleKind Kind => ModuleKind.Analysis;
     public TimeSpan Estimate => TimeSpan.FromSeconds(40);
 

@@ -10,7 +10,7 @@ public sealed class NetworkTest : IScanModule
 {
     private const int Count = 20;
 
-    public string Id => "test.network";
+    public string Id => ModuleIds.NetTest;
     public ModuleKind Kind => ModuleKind.Analysis;
     public TimeSpan Estimate => TimeSpan.FromSeconds(25);
 
@@ -38,7 +38,7 @@ public sealed class NetworkTest : IScanModule
         int i = 0;
         foreach (var (label, host) in targets)
         {
-            // Dividing by Count + 1 keeps the last ping step below 1.
+            // Dividing by targets.Count + 1 keeps the last ping step below 1.
             ctx.Status(Id, $"Ping {label}", i++ / (double)(targets.Count + 1));
             net.Pings.Add(await PingAsync(label, host, ct));
         }
@@ -65,7 +65,7 @@ public sealed class NetworkTest : IScanModule
 
     private static async Task<PingResult> PingAsync(string label, string host, CancellationToken ct)
     {
-        var r = new PingResult { Label = label, Target = label == "gateway" ? host : host };
+        var r = new PingResult { Label = label, Target = host };
         var rtts = new List<double>();
         using var ping = new Ping();
         // An unreachable target can take up to 20 × (1000 + 150) ms, about 23 s.

@@ -12,7 +12,7 @@ public sealed class SpeedTest : IScanModule
     private static readonly TimeSpan Phase = TimeSpan.FromSeconds(8);
     private const int Streams = 4;
 
-    public string Id => "test.speed";
+    public string Id => ModuleIds.SpeedTest;
     public ModuleKind Kind => ModuleKind.Analysis;
     public TimeSpan Estimate => TimeSpan.FromSeconds(25);
 
