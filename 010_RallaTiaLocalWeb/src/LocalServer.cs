@@ -14,10 +14,10 @@ public sealed class LocalServer : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly SemaphoreSlim _slots = new(16);
     private readonly TcpListener _listener;
-    private readonly Func<(DiagReport? hw, DiagReport? bench)> _current;
+    private readonly Func<(DiagReport? report, DiagReport? previous)> _current;
     public int Port { get; }
     public string BaseUrl =>
-        Port == 80 ? "http://benchmark.localhost/" : $"http://benchmark.localhost:{Port}/";
+        Port == BuildConfig.LocalPreferredPort ? $"http://{BuildConfig.LocalHostName}/" : $"http://{BuildConfig.LocalHostName}:{Port}/";
 
     private LocalServer(TcpListener listener, int port, Func<(DiagReport?, DiagReport?)> current)
     {
@@ -27,11 +27,11 @@ public sealed class LocalServer : IDisposable
     }
 
     /// <summary>Starts on port 80 when available, otherwise 8080-8099, then any free port.</summary>
-    public static LocalServer Start(Func<(DiagReport? hw, DiagReport? bench)> current)
+    public static LocalServer Start(Func<(DiagReport? report, DiagReport? previous)> current)
     {
         // Ports are tried in order: 80, then 8080 to 8099 (Range yields 20 ports), then 0, which
         // lets the OS choose any free port.
-        foreach (var port in new[] { 80 }.Concat(Enumerable.Range(8080, 20)).Append(0))
+        foreach (var port in new[] { BuildConfig.LocalPreferredPort }.Concat(Enumerable.Range(8080, 20)).Append(0))
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             // Hard rule: a localhost tool must never listen on the network.
@@ -108,7 +108,7 @@ public sealed class LocalServer : IDisposable
                 // The port is stripped, so "localhost:8080" becomes "localhost". A missing Host
                 // header gives "", which is rejected.
                 var bareHost = hostName.Split(':')[0].ToLowerInvariant();
-                if (bareHost != "benchmark.localhost" && bareHost != "localhost" && bareHost != "127.0.0.1")
+                if (bareHost != BuildConfig.LocalHostName && bareHost != "localhost" && bareHost != "127.0.0.1")
                 {
                     await Send(stream, 403, "text/plain", Encoding.ASCII.GetBytes("Forbidden"), false);
                     return;
@@ -119,12 +119,12 @@ public sealed class LocalServer : IDisposable
                     await Send(stream, 405, "text/plain", Encoding.ASCII.GetBytes("Method not allowed"), false);
                     return;
                 }
-                bool head_only = method == "HEAD";
+                bool headOnly = method == "HEAD";
                 if (path == "/api/current")
                 {
-                    var (hw, bench) = _current();
-                    if (hw == null) { await Send(stream, 404, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"no-report\"}"), head_only); return; }
-                    await SendJson(stream, new { hw, bench }, head_only); return;
+                    var (report, previous) = _current();
+                    if (report == null) { await Send(stream, 404, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"no-report\"}"), headOnly); return; }
+                    await SendJson(stream, new { hw = report, bench = previous }, headOnly); return;
                 }
                 if (path.StartsWith("/api/report/", StringComparison.Ordinal))
                 {
@@ -132,28 +132,28 @@ public sealed class LocalServer : IDisposable
                     // Only ids made of letters and digits reach the store. Anything else gets a
                     // 404.
                     var report = id.All(char.IsLetterOrDigit) ? ReportStore.Load(id) : null;
-                    if (report == null) { await Send(stream, 404, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"not-found\"}"), head_only); return; }
-                    await SendJson(stream, new { hw = report, bench = ReportStore.Previous(report) }, head_only); return;
+                    if (report == null) { await Send(stream, 404, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"not-found\"}"), headOnly); return; }
+                    await SendJson(stream, new { hw = report, bench = ReportStore.Previous(report) }, headOnly); return;
                 }
                 if (path == "/api/history")
                 {
                     await SendJson(stream, ReportStore.List().Select(r => new
                     {
                         id = r.Id, createdUtc = r.CreatedUtc, machine = r.Machine, profile = r.Profile, score = r.Score, findings = r.Findings
-                    }), head_only); return;
+                    }), headOnly); return;
                 }
                 if (path.StartsWith("/img/hw/", StringComparison.Ordinal))
                 {
                     var img = HardwareImageStore.TryRead(path["/img/hw/".Length..]);
-                    if (img == null) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), head_only); return; }
-                    await Send(stream, 200, "image/webp", img, head_only); return;
+                    if (img == null) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), headOnly); return; }
+                    await Send(stream, 200, "image/webp", img, headOnly); return;
                 }
 
-                if (path.Contains("..") || path.Contains('\\')) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), head_only); return; }
+                if (path.Contains("..") || path.Contains('\\')) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), headOnly); return; }
                 // The root path "/" maps to index.html.
                 var asset = WebAssets.Get(path == "/" ? "index.html" : path.TrimStart('/'));
-                if (asset == null) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), head_only); return; }
-                await Send(stream, 200, WebAssets.ContentType(path == "/" ? "index.html" : path), asset, head_only);
+                if (asset == null) { await Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("Not found"), headOnly); return; }
+                await Send(stream, 200, WebAssets.ContentType(path == "/" ? "index.html" : path), asset, headOnly);
             }
             catch { /* drop malformed request */ }
         }
@@ -178,23 +178,23 @@ public sealed class LocalServer : IDisposable
         return null;
     }
 
-    private static Task SendJson(NetworkStream stream, object value, bool head) =>
-        Send(stream, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(Json.Serialize(value)), head);
+    private static Task SendJson(NetworkStream stream, object value, bool headOnly) =>
+        Send(stream, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(Json.Serialize(value)), headOnly);
 
-    private static async Task Send(NetworkStream stream, int status, string contentType, byte[] body, bool head)
+    private static async Task Send(NetworkStream stream, int status, string contentType, byte[] body, bool headOnly)
     {
         // Any status not listed gets the reason "Error".
         string reason = status switch { 200 => "OK", 400 => "Bad Request", 403 => "Forbidden", 404 => "Not Found", 405 => "Method Not Allowed", _ => "Error" };
-        var head_ =
+        var header =
             $"HTTP/1.1 {status} {reason}\r\n" +
             $"Content-Type: {contentType}\r\n" +
             $"Content-Length: {body.Length}\r\n" +
             "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\n" +
             "Content-Security-Policy: default-src 'self'; script-src 'self'; style-src 'self' 'unsafe-inline'; img-src 'self' data:; connect-src 'self'; frame-ancestors 'none'; base-uri 'none'\r\n" +
             "Connection: close\r\n\r\n";
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(head_));
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(header));
         // HEAD gets the same headers, including the real Content-Length, but no body.
-        if (!head) await stream.WriteAsync(body);
+        if (!headOnly) await stream.WriteAsync(body);
     }
 
     public void Dispose()
